@@ -1,0 +1,9 @@
+namespace Prisavel.Extensibility.Activation
+{
+    public interface IActivationContainer
+    {
+       bool ExecuteActivation();
+
+       object GetActivationControl();
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+namespace Prisavel.Extensibility
+{
+    public class GacAssemblyProvider : AssemblyProviderBase
+    {
+        public override List<AssemblyDescription> GetAssembliesToQuery()
+        {
+            IGacAssemblyEnumerator enumerator = null;
+            List<AssemblyDescription> asmList =
+                new List<AssemblyDescription>();
+            IGacApplicationContext gACApplicationContext = null;
+            IGacAssemblyName assem = null;
+            HandleCom(GacCmds.CreateAssemblyEnum(
+                out enumerator, null, null, 2, 0));
+            while (enumerator.GetNextAssembly(
+                out gACApplicationContext, out assem, 0) == 0)
+            {
+                AssemblyDescription asm = new AssemblyDescription();
+                GacAssemblyDetail detail = new GacAssemblyDetail(assem);
+                asm.FullName = detail.FullName;
+                asm.Version = detail.Version;
+                asm.Name = detail.Name;
+                asmList.Add(asm);
+            }
+
+            return asmList;
+        }
+
+        public override System.Reflection.Assembly LoadAssembly(
+            AssemblyDescription asmDesc,
+            System.AppDomain appDomain)
+        {
+            return appDomain.Load(asmDesc.FullName);
+        }
+
+        private static void HandleCom(int hResult)
+        {
+            if (hResult < 0)
+            {
+                Marshal.ThrowExceptionForHR(hResult);
+            }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Text;
+using System.ComponentModel;
+
+namespace Prisavel.Extensibility
+{
+    public class LocalPluginDescriptionAttribute : DescriptionAttribute
+    {
+        private string _description;
+        public LocalPluginDescriptionAttribute(string Key, Type Resource)
+        {
+            _description = ResourceHelper.GetString(Key, Resource);
+        }
+
+        public override string Description
+        {
+            get
+            {
+                return _description;
+            }
+        }
+    }
+}

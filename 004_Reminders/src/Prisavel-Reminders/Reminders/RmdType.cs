@@ -1,0 +1,7 @@
+namespace Prisavel.SharePoint.Reminders {
+	public enum RmdType {
+		Item,
+
+		Bulk
+	}
+}

@@ -1,0 +1,363 @@
+using System;
+using System.Text;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using System.Security.Permissions;
+using System.ComponentModel;
+using Microsoft.SharePoint.WebPartPages;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using System.DirectoryServices;
+using Prisavel.SharePoint.Tools;
+using Prisavel.Serialization;
+using System.Web;
+
+namespace Prisavel.SharePoint.WebParts
+{
+    [Guid("89f69852-4044-4979-8aad-35f177b7b0b2")]
+    [XmlRoot(Namespace = "LibraryNavigationWebPart")]
+    public class LibraryNavigationWebPart : Microsoft.SharePoint.WebPartPages.WebPart, IWebEditable
+    {
+        List<NavLink> _mainLinks;
+        string _errorMessage;
+        string _linksConfiguration;
+
+        public LibraryNavigationWebPart()
+        {
+        }
+
+        [Personalizable(PersonalizationScope.Shared)]
+        [System.ComponentModel.Browsable(false)]
+        public string LinksConfiguration
+        {
+            get { return _linksConfiguration; }
+            set { _linksConfiguration = value; }
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            _mainLinks = new List<NavLink>();
+            _errorMessage = null;
+
+            if (!string.IsNullOrEmpty(LinksConfiguration))
+            {
+                try
+                {
+                    var links = GenericSerializer.Deserialize<LibNavLinkCollection>(LinksConfiguration);
+                    foreach (LibNavLink link in links)
+                    {
+                        try
+                        {
+                            NavLink mainLink = GetNavLink(link);
+                            if (mainLink != null)
+                                _mainLinks.Add(mainLink);
+                        }
+                        catch (Exception ex)
+                        {       
+                            NavLink mainLink = new NavLink();
+                            mainLink.Title = link.Title;
+                            mainLink.ErrorMessage = ex.ToString();
+
+                            _mainLinks.Add(mainLink);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _errorMessage = ex.ToString() + Environment.NewLine + Environment.NewLine;
+                    _errorMessage = _errorMessage + "Link Configuration" + Environment.NewLine;
+                    _errorMessage += LinksConfiguration;
+                }
+            }
+
+            base.OnLoad(e);
+        }
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            ClientScriptManager clientScriptManager = Page.ClientScript;
+            Type type = this.GetType();
+
+            if (!clientScriptManager.IsClientScriptIncludeRegistered("Prisavel.SharePoint.WebParts.JS.LibraryNavigation.js"))
+            {
+                string webResourceUrl = clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.JS.LibraryNavigation.js");
+                clientScriptManager.RegisterClientScriptInclude(type, "Prisavel.SharePoint.WebParts.JS.LibraryNavigation.js", ResolveClientUrl(webResourceUrl));
+            }
+
+            RegisterStyleSheet(ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.CSS.LibraryNavigation.css")));
+
+            base.OnPreRender(e);
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (!string.IsNullOrEmpty(_errorMessage))
+            {
+                writer.Write(HttpUtility.HtmlEncode(_errorMessage).Replace("\n", "<br/>"));
+                return;
+            }
+
+            ClientScriptManager clientScriptManager = Page.ClientScript;
+            Type type = this.GetType();
+            var astrings = new StringBuilder();
+
+            string LibNav_Left = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Left.jpg"));
+            string LibNav_Mid = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Mid.jpg"));
+            string LibNav_Right = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Right.jpg"));
+            string LibNav_Over = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Over.jpg"));
+            string LibNav_SubItem_Mid = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Mid.jpg"));
+            string LibNav_SubItem_Over = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Over.jpg"));
+
+            RegisterPreloadImage("preload_libNavOver", LibNav_Over);
+            RegisterPreloadImage("preload_libNavSubItemOver", LibNav_SubItem_Over);
+
+            writer.WriteLine("<div class=\"lnwp_Container\">");
+            writer.WriteLine("<table border=\"0\" cellpadding=\"0\" cellspacing=\"0\">");
+            writer.WriteLine(string.Format("<tr style=\"background-image:url('{0}')\">", LibNav_Mid));
+            writer.WriteLine("<td>");
+            writer.WriteLine(string.Format("<div class=\"lnwp_LeftImage\" style=\"background-image:url('{0}')\" />", LibNav_Left));
+            writer.WriteLine("</td>");
+
+            foreach (var mainLink in _mainLinks)
+            {
+                string MenuDivId = "LPNW_Container_" + Guid.NewGuid().ToString().Replace("-", "");
+                string MenuId = "LPNW_Menu_" + Guid.NewGuid().ToString().Replace("-", "");
+
+                writer.WriteLine(string.Format("<td style=\"cursor:pointer\" onclick=\"LPNW_NavigateTo('{5}');\" onmouseover=\"LPNW_SwapImage(this, '{0}');LPNW_MenuShowMenu(this, '{2}', '{3}',0,-8,'{4}');\" onmouseout=\"LPNW_SwapImage(this, '{1}');LPNW_MenuStartTimeout(10);\">",
+                                               LibNav_Over,
+                                               LibNav_Mid,
+                                               MenuDivId,
+                                               MenuId,
+                                               mainLink.Title,
+                                               mainLink.Url));
+                AppendCenteredText(writer, "&nbsp;" + mainLink.Title + "&nbsp;");
+                writer.WriteLine("</td>");
+                writer.WriteLine("<td>");
+                AppendCenteredText(writer, "<span class=\"lnwp_Spacer\">|</span>");
+                writer.WriteLine("</td>");
+
+                astrings.AppendLine(string.Format("<div style=\"position:absolute;z-index:2;width:200px;display:none\" id=\"{0}\">", MenuDivId));
+                astrings.AppendLine(string.Format("<table id=\"{0}\" class=\"lnwp_MenuTable\" onmouseout=\"LPNW_MenuStartTimeout(10);\" onmouseover=\"LPNW_MenuResetTimeout();\" cellpadding=\"0\" cellspacing=\"0\">", MenuId));
+
+                if (string.IsNullOrEmpty(mainLink.ErrorMessage))
+                {
+                 
+                    foreach (var subLink in mainLink.SubLinks)
+                    {
+                        astrings.AppendLine(string.Format("<tr style=\"background-image:url('{0}')\" onmouseover=\"LPNW_SwapImage(this, '{1}');LPNW_MenuOverMenuItem('{2}');\" onmouseout=\"LPNW_SwapImage(this,'{0}');\" >",
+                                                          LibNav_SubItem_Mid,
+                                                          LibNav_SubItem_Over,
+                                                          MenuId));
+                        astrings.AppendLine(string.Format("<td nowrap=\"nowrap\" style=\"padding-left:4px;text-align:left;vertical-align:middle;height:20px;cursor:pointer;\" onclick=\"LPNW_NavigateTo('{0}');\">",
+                                                          subLink.Url));
+                        astrings.AppendLine(string.Format("<a href=\"{0}\">", subLink.Url));
+                        astrings.AppendLine(subLink.Title);
+                        astrings.AppendLine("</a>");
+                        astrings.AppendLine("</td>");
+                        astrings.AppendLine("</tr>");
+                    }
+                }
+                else
+                {
+                    astrings.AppendLine(string.Format("<tr style=\"background-color:white\" >"));
+                    astrings.AppendLine(string.Format("<td style=\"color:red;padding-left:4px;text-align:left;vertical-align:top;\">"));
+                    astrings.AppendLine(HttpUtility.HtmlEncode(mainLink.ErrorMessage).Replace("\n", "<br/>"));
+                    astrings.AppendLine("</td>");
+                    astrings.AppendLine("</tr>");
+                }
+
+                astrings.AppendLine("</table>");
+                astrings.AppendLine("</div>");
+            }
+
+            writer.WriteLine("<td width=\"99%\" class=\"lnwp_td_Title\">");
+            AppendCenteredText(writer, Title);
+            writer.WriteLine("</td>");
+
+            writer.WriteLine("<td>");
+            writer.WriteLine(string.Format("<div class=\"lnwp_RightImage\" style=\"background-image:url('{0}')\" />", LibNav_Right));
+            writer.WriteLine("</td>");
+            writer.WriteLine("</tr>");
+            writer.WriteLine("</table>");
+            writer.Write(astrings.ToString());
+            writer.WriteLine("</div>");
+            base.Render(writer);
+        }
+
+        private void RegisterPreloadImage(string name, string libNavOverUrl)
+        {
+            var clientScriptManager = this.Page.ClientScript;
+            var type = this.GetType();
+            var script = @"
+<script type=""text/javascript"">
+    var image = new Image();
+    image.src = '{0}';
+</script>
+";
+            script = string.Format(script, libNavOverUrl);
+            clientScriptManager.RegisterStartupScript(type, name, script);
+        }
+
+        private void AppendCenteredText(HtmlTextWriter writer, string html)
+        {
+            writer.WriteLine("<table  border=\"0\" cellpadding=\"0\" cellspacing=\"0\">");
+            writer.WriteLine("<tr>");
+            writer.WriteLine("<td nowrap=\"nowrap\" style=\"height:32px;vertical-align:middle;\">");
+            writer.WriteLine(html);
+            writer.WriteLine("</td>");
+            writer.WriteLine("</tr>");
+            writer.WriteLine("</table>");
+        }
+
+        private NavLink GetNavLink(LibNavLink link)
+        {
+            var mainLink = new NavLink();
+
+            SPSite site = SPControl.GetContextSite(this.Context);
+            using (SPWeb targetWeb = site.OpenWeb(GetWebUrl(link.ListUrl)))
+            {
+                string listName = GetListName(link.ListUrl);
+
+                SPList targetList = targetWeb.Lists[listName];
+                if (targetList == null)
+                    throw new Exception(string.Format("List {0} could not be found.", link.ListUrl));
+
+                string webUrl;
+                string targetListUrl;
+                string targetDocLibUrl;
+                string targetDispUrl;
+                string targetEditUrl;
+
+                PrisavelUtility.GetFullListUrls(site, targetWeb,
+                                                targetList,
+                                                out webUrl, out targetDocLibUrl,
+                                                out targetListUrl,
+                                                out targetDispUrl,
+                                                out targetEditUrl);
+
+                if (string.IsNullOrEmpty(link.DisplayField))
+                    link.DisplayField = "Title";
+
+                mainLink.Title = link.Title;
+                mainLink.Url = PrisavelUtility.GetServerUrl(Page.Request) + targetList.DefaultViewUrl;
+                
+                SPQuery query = new SPQuery();
+
+                if (link.Query == null)
+                    link.Query = string.Empty;
+                
+                link.Query = link.Query.Trim();
+
+                if (!string.IsNullOrEmpty(link.Query))
+                    query.Query = link.Query;
+
+                query.ViewAttributes = "Scope=\"Recursive\"";
+                query.ViewFields = string.Format("<FieldRef Name=\"EncodedAbsUrl\" /><FieldRef Name=\"{0}\" />", link.DisplayField);
+
+                SPField foundField = targetList.Fields.GetField(link.DisplayField);
+                if (foundField == null)
+                    foundField = targetList.Fields.GetFieldByInternalName(link.DisplayField);
+
+                SPListItemCollection items = targetList.GetItems(query);
+                foreach (SPListItem item in items)
+                {
+                    var subLink = new NavLink();
+                    
+                    if (foundField != null)
+                    {
+                        object fieldValue = item[foundField.Id];
+
+                        if (fieldValue != null)
+                            subLink.Title = fieldValue.ToString();
+                        else
+                            subLink.Title = "[not set]";
+                    }
+                    else
+                        subLink.Title = "Column not found";
+
+                    if (targetList.BaseType == SPBaseType.DocumentLibrary)
+                        subLink.Url = item["EncodedAbsUrl"].ToString();
+                    else
+                        subLink.Url = targetListUrl + "/DispForm.aspx?ID=" + item.ID;
+
+                    mainLink.SubLinks.Add(subLink);
+                }
+            }
+
+            return mainLink;
+        }
+
+        private string GetWebUrl(string listUrl)
+        {
+            string webUrl = string.Empty;
+
+            listUrl = listUrl.TrimEnd('/');
+            int index = listUrl.LastIndexOf("/");
+
+            if (index > -1)
+                webUrl = listUrl.Substring(0, index);
+
+            return webUrl.TrimEnd('/');
+        }
+
+        private string GetListName(string listUrl)
+        {
+            listUrl = listUrl.Trim('/');
+            string listName = listUrl;
+
+            int index = listUrl.LastIndexOf("/");
+            if (index > -1)
+                listName = listUrl.Substring(index + 1, listUrl.Length - index - 1);
+
+            return listName;
+        }
+
+        private void RegisterStyleSheet(string cssUrl)
+        {
+            HtmlHead head = this.FindControl<HtmlHead>(Page.Master.Controls);
+            if (head != null)
+            {
+                var literal = new Literal();
+                literal.Text = string.Format(@"<link href=""{0}"" type=""text/css"" rel=""stylesheet""/>", cssUrl);
+                head.Controls.Add(literal);
+            }
+        }
+
+        private T FindControl<T>(ControlCollection controlCollection) where T : Control
+        {
+            foreach (Control control in controlCollection)
+            {
+                if (control.GetType() == typeof(T))
+                    return (T)control;
+
+                var foundControl = FindControl<T>(control.Controls);
+                if (foundControl != null)
+                    return foundControl;
+            }
+            return default(T);
+        }
+
+        #region IWebEditable Members
+
+        EditorPartCollection IWebEditable.CreateEditorParts()
+        {
+            var childControls = new List<EditorPart>();
+            childControls.Add(new LibNavLinksEditor(this.ID));
+
+            return new EditorPartCollection(childControls);
+        }
+
+        object IWebEditable.WebBrowsableObject
+        {
+            get { return this; }
+        }
+
+        #endregion
+    }
+}
