@@ -238,12 +238,12 @@ namespace Prisavel.Extensibility
             adSetup.DisallowBindingRedirects = appSetup.DisallowBindingRedirects;
             adSetup.DisallowCodeDownload = appSetup.DisallowCodeDownload;
             adSetup.DisallowPublisherPolicy = appSetup.DisallowPublisherPolicy;
-            adSetup.DynamicBase = appSetup.DynamicBase;
+            if (appSetup.DynamicBase != null)
+                adSetup.DynamicBase = appSetup.DynamicBase;
             adSetup.LicenseFile = appSetup.LicenseFile;
             adSetup.LoaderOptimization = appSetup.LoaderOptimization;
             adSetup.PrivateBinPath = appSetup.PrivateBinPath;
             adSetup.PrivateBinPathProbe = appSetup.PrivateBinPathProbe;
-            adSetup.SandboxInterop = appSetup.SandboxInterop;
             adSetup.ShadowCopyDirectories = appSetup.ShadowCopyDirectories;
             adSetup.ShadowCopyFiles = appSetup.ShadowCopyFiles;
             _asmProvider.InitializeSetup(adSetup);

@@ -98,7 +98,7 @@ namespace Prisavel.Extensibility
         public override Assembly LoadAssembly(AssemblyDescription asmDesc, AppDomain appDomain)
         {
             FileInfo fiAssembly = new FileInfo(
-                Path.Combine(_dirPlugins.FullName, string.Format("{0}\\{0}.dll", asmDesc.Name)));
+                Path.Combine(_dirPlugins.FullName, asmDesc.Name, asmDesc.Name + ".dll"));
 
             if (fiAssembly.Exists)
             {

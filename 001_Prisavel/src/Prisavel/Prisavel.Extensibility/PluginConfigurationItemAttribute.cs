@@ -4,7 +4,7 @@ using System.ComponentModel;
 
 namespace Prisavel.Extensibility
 {
-    public class LocalPluginDescriptionAttribute : DescriptionAttribute
+    public class LocalPluginDescriptionAttribute : PluginDescriptionAttribute
     {
         private string _description;
         public LocalPluginDescriptionAttribute(string Key, Type Resource)

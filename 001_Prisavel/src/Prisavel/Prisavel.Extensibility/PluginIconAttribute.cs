@@ -2,6 +2,9 @@ using System;
 
 namespace Prisavel.Extensibility
 {
+    /// <summary>
+    /// Defines a plugin icon.
+    /// </summary>
     public class PluginIconAttribute : Attribute
     {
         public PluginIconAttribute()
@@ -13,8 +16,9 @@ namespace Prisavel.Extensibility
             _icon = icon;
         }
         /// <summary>
-        /// Gets the plugin icon.
+        /// Returns the binary data of the icon.
         /// </summary>
+        /// <returns>The icon binary.</returns>
         public virtual byte[] GetIconBinary()
         {
             return _icon;
@@ -22,6 +26,10 @@ namespace Prisavel.Extensibility
 
         private byte[] _icon = null;
 
+        /// <summary>
+        /// Gets the icon binary from a specific type using reflection.
+        /// </summary>
+        /// <returns>The icon binary.</returns>
         public static byte[] GetIconBinary(Type type)
         {
             object[] attribs = type.GetCustomAttributes(false);

@@ -7,6 +7,7 @@ using Prisavel.Extensibility.Configuration;
 using Prisavel.Serialization;
 using System.IO;
 using Prisavel.Extensibility.Activation;
+using System.Runtime.Serialization;
 
 namespace Prisavel.Extensibility.Proxy
 {
@@ -272,8 +273,8 @@ namespace Prisavel.Extensibility.Proxy
                                 IsAssignableFrom(t);
                             p.DisplayName = PluginDisplayNameAttribute.
                                 GetDisplayName(t);
-                            p.IsSTAApartment = !(
-                                GetPluginThreadingAttribute(t) == null);
+                            p.IsSTAApartment = (
+                                GetPluginThreadingAttribute(t).ThreadType == PluginThreadType.STA);
                             if (string.IsNullOrEmpty(p.DisplayName))
                                 p.DisplayName = t.FullName;
 
@@ -300,13 +301,13 @@ namespace Prisavel.Extensibility.Proxy
                     }
                     catch (Exception ete)
                     {
-                        OnQueryError(new ErrorEventArgs(ete));
+                        OnQueryError(new QueryErrorEventArgs(ete));
                     }
                 }
             }
             catch (Exception e)
             {
-                OnQueryError(new System.IO.ErrorEventArgs(e));
+                OnQueryError(new QueryErrorEventArgs(e));
             }
 
             return list;
@@ -350,5 +351,25 @@ namespace Prisavel.Extensibility.Proxy
                 QueryError(this, e);
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Error event data that crosses from the proxy's application domain to the <see cref="PluginManager"/>'s.
+    /// </summary>
+    [Serializable]
+    public class QueryErrorEventArgs : ErrorEventArgs, ISerializable
+    {
+        public QueryErrorEventArgs(Exception exception)
+            : base(exception)
+        { }
+
+        protected QueryErrorEventArgs(SerializationInfo info, StreamingContext context)
+            : base((Exception)info.GetValue("Exception", typeof(Exception)))
+        { }
+
+        public void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("Exception", GetException(), typeof(Exception));
+        }
     }
 }
