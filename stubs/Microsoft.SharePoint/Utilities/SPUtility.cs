@@ -1,0 +1,34 @@
+// Stand-in for SharePoint: SPUtility's mail, sent through System.Net.Mail with the program's mail settings
+// (its config's system.net/mailSettings: a pickup folder by default, so each mail lands as an .eml file).
+using System;
+using System.IO;
+using System.Net.Mail;
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static class SPUtility
+    {
+        public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody)
+        {
+            using (SmtpClient client = new SmtpClient())
+            using (MailMessage message = new MailMessage())
+            {
+                if (message.From == null)
+                    message.From = new MailAddress("sharepoint@localhost");
+                foreach (string address in to.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    message.To.Add(address.Trim());
+                message.Subject = subject;
+                message.IsBodyHtml = true;
+                string body = fHtmlEncode ? System.Web.HttpUtility.HtmlEncode(htmlBody) : htmlBody;
+                message.Body = fAppendHtmlTag ? "<html>" + body + "</html>" : body;
+                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory && client.PickupDirectoryLocation != null)
+                {
+                    client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, client.PickupDirectoryLocation);
+                    Directory.CreateDirectory(client.PickupDirectoryLocation);
+                }
+                client.Send(message);
+                return true;
+            }
+        }
+    }
+}

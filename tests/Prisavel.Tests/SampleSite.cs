@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prisavel.Tests
+{
+    /// <summary>A fresh copy of the sample site data for each test (the tests' config names site.xml).</summary>
+    internal static class SampleSite
+    {
+        internal static string DataFile
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.xml"); }
+        }
+
+        internal static string MailFolder
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mail"); }
+        }
+
+        internal static SPWeb Reset()
+        {
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-site.xml"), DataFile, true);
+            if (Directory.Exists(MailFolder))
+                Directory.Delete(MailFolder, true);
+            return WebApplication().Sites.Cast<SPSite>().First().RootWeb;
+        }
+
+        internal static SPWebApplication WebApplication()
+        {
+            return SPWebApplication.Lookup(null);
+        }
+
+        internal static SPFeatureReceiverProperties OnWebApplication()
+        {
+            SPFeatureReceiverProperties properties = new SPFeatureReceiverProperties();
+            properties.Feature = new SPFeature(WebApplication());
+            return properties;
+        }
+
+        internal static XElement JobsIn(string name)
+        {
+            return new XElement("Jobs", XDocument.Load(DataFile).Descendants("JobDefinition").Where(j => (string)j.Attribute("Name") == name));
+        }
+    }
+}
