@@ -18,13 +18,23 @@ namespace Microsoft.SharePoint
 
     public class SPListItem : SPItem
     {
+        private static readonly string[] _alwaysReturned = { "ID", "FileLeafRef", "FileDirRef", "FileRef", "ContentType", "FSObjType" };
         internal readonly XElement Element;
         private readonly SPList _list;
+        private HashSet<string> _viewFields;
 
         internal SPListItem(SPList list, XElement element)
         {
             _list = list;
             Element = element;
+        }
+
+        /// <summary>An item a query returned: only its view fields (when it names some) hold values.</summary>
+        internal SPListItem(SPList list, XElement element, IEnumerable<string> viewFields)
+            : this(list, element)
+        {
+            if (viewFields.Any())
+                _viewFields = new HashSet<string>(viewFields.Concat(_alwaysReturned));
         }
 
         public SPList ParentList { get { return _list; } }
@@ -84,6 +94,8 @@ namespace Microsoft.SharePoint
             {
                 SPField field = _list.Fields.TryGet(fieldName);
                 string name = field == null ? fieldName : field.InternalName;
+                if (_viewFields != null && !_viewFields.Contains(name))
+                    return null;
                 switch (name)
                 {
                     case "ID":

@@ -80,6 +80,10 @@ namespace Microsoft.SharePoint
             bool withFolders = !recursive || attributes.Contains("RecursiveAll");
             string folder = (query.Folder == null ? list.RootFolder.ServerRelativeUrl : query.Folder.ServerRelativeUrl).TrimEnd('/');
 
+            XElement viewFields = XElement.Parse("<ViewFields>" + (query.ViewFields ?? string.Empty) + "</ViewFields>");
+            if (viewFields.Element("ViewFields") != null)
+                viewFields = viewFields.Element("ViewFields");
+            string[] names = viewFields.Elements("FieldRef").Select(f => SiteData.Attr(f, "Name")).ToArray();
             IEnumerable<SPListItem> items = list.ItemElements.Select(e => new SPListItem(list, e));
             items = items.Where(i => (withFolders || !i.IsFolder)
                 && (recursive ? (i.FileDirRef + "/").StartsWith(folder + "/", StringComparison.OrdinalIgnoreCase)
@@ -113,7 +117,7 @@ namespace Microsoft.SharePoint
                 limit = uint.Parse(rowLimit.Value);
             if (limit > 0)
                 items = items.Take((int)limit);
-            return items.ToList();
+            return items.Select(i => new SPListItem(list, i.Element, names)).ToList();
         }
 
         private static bool Matches(SPListItem item, XElement op)

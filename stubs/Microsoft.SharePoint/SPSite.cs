@@ -49,6 +49,11 @@ namespace Microsoft.SharePoint
             get { return new SPWeb(this, Element.Element("Web")); }
         }
 
+        public SPWebCollection AllWebs
+        {
+            get { return new SPWebCollection(Element.Descendants("Web").Select(e => new SPWeb(this, e))); }
+        }
+
         public SPWeb OpenWeb()
         {
             return RootWeb;

@@ -1,7 +1,9 @@
 // Stand-in for SharePoint: SPUtility's mail, sent through System.Net.Mail with the program's mail settings
 // (its config's system.net/mailSettings: a pickup folder by default, so each mail lands as an .eml file).
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 
 namespace Microsoft.SharePoint.Utilities
@@ -13,6 +15,14 @@ namespace Microsoft.SharePoint.Utilities
             using (SmtpClient client = new SmtpClient())
             using (MailMessage message = new MailMessage())
             {
+                SmtpSection settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+                if (settings != null)
+                {
+                    client.DeliveryMethod = settings.DeliveryMethod;
+                    client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                    if (!string.IsNullOrEmpty(settings.From))
+                        message.From = new MailAddress(settings.From);
+                }
                 if (message.From == null)
                     message.From = new MailAddress("sharepoint@localhost");
                 foreach (string address in to.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
