@@ -73,7 +73,10 @@ namespace Microsoft.SharePoint
         public SPItem Item { get { return m_item; } }
         public SPListItem ListItem { get { return m_item as SPListItem; } }
     }
+}
 
+namespace Microsoft.SharePoint.WebControls
+{
     public static class SPControl
     {
         public static SPSite GetContextSite(HttpContext context)

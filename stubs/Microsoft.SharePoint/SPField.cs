@@ -78,6 +78,30 @@ namespace Microsoft.SharePoint
         public string Description { get { return SiteData.Attr(Element, "Description") ?? string.Empty; } }
         public string TypeAsString { get { return SiteData.Attr(Element, "Type"); } }
         public string SchemaXml { get { return Element.ToString(SaveOptions.DisableFormatting); } }
+        public string TypeDisplayName { get { return TypeAsString; } }
+
+        /// <summary>The type of the field's values.</summary>
+        public Type FieldValueType
+        {
+            get
+            {
+                switch (Type)
+                {
+                    case SPFieldType.Integer:
+                    case SPFieldType.Counter:
+                        return typeof(int);
+                    case SPFieldType.Number:
+                    case SPFieldType.Currency:
+                        return typeof(double);
+                    case SPFieldType.Boolean:
+                        return typeof(bool);
+                    case SPFieldType.DateTime:
+                        return typeof(DateTime);
+                    default:
+                        return typeof(string);
+                }
+            }
+        }
         public SPFieldCollection ParentList { get { return _fields; } }
 
         public SPFieldType Type

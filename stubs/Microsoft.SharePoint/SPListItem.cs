@@ -18,7 +18,7 @@ namespace Microsoft.SharePoint
 
     public class SPListItem : SPItem
     {
-        private static readonly string[] _alwaysReturned = { "ID", "FileLeafRef", "FileDirRef", "FileRef", "ContentType", "FSObjType" };
+        private static readonly string[] _alwaysReturned = { "ID", "FileLeafRef", "FileDirRef", "FileRef", "ContentType", "FSObjType", "EncodedAbsUrl" };
         internal readonly XElement Element;
         private readonly SPList _list;
         private HashSet<string> _viewFields;
@@ -110,6 +110,8 @@ namespace Microsoft.SharePoint
                         return ContentType.Name;
                     case "FSObjType":
                         return IsFolder ? "1" : "0";
+                    case "EncodedAbsUrl":
+                        return _list.ParentWeb.Site.WebApplication.Url + Uri.EscapeUriString(FileDirRef + "/" + FileLeafRef);
                 }
                 string raw = Raw(name);
                 return raw == null || field == null ? raw : field.GetFieldValue(raw);
@@ -205,6 +207,14 @@ namespace Microsoft.SharePoint
         public SPListItem this[int index]
         {
             get { return _items[index]; }
+        }
+
+        public SPListItem GetItemById(int id)
+        {
+            SPListItem item = _items.FirstOrDefault(i => i.ID == id);
+            if (item == null)
+                throw new ArgumentException("Item does not exist. It may have been deleted by another user.");
+            return item;
         }
 
         /// <summary>A new item of the list; Update adds it.</summary>

@@ -146,6 +146,18 @@ namespace Microsoft.SharePoint
             get { return _site.Element.Element("Users"); }
         }
 
+        /// <summary>The item of a file or list item, by its server-relative URL.</summary>
+        public SPListItem GetListItem(string serverRelativeUrl)
+        {
+            SPList list = GetList(serverRelativeUrl);
+            foreach (SPListItem item in list.Items)
+            {
+                if (string.Equals(Uri.UnescapeDataString(serverRelativeUrl), item.FileDirRef + "/" + item.FileLeafRef, StringComparison.OrdinalIgnoreCase))
+                    return item;
+            }
+            throw new SPException("The file " + serverRelativeUrl + " does not exist.");
+        }
+
         public SPList GetList(string serverRelativeUrl)
         {
             foreach (SPList list in Lists)

@@ -10,6 +10,20 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static class SPUtility
     {
+        /// <summary>Whether the posted form carries the page's form digest.</summary>
+        public static bool ValidateFormDigest()
+        {
+            System.Web.HttpContext context = System.Web.HttpContext.Current;
+            return context != null && context.Request.Form[Microsoft.SharePoint.WebControls.FormDigest.FieldName] == Microsoft.SharePoint.WebControls.FormDigest.Digest;
+        }
+
+        /// <summary>The icon file (in /_layouts/images/) for a document, by its extension.</summary>
+        public static string MapToIcon(SPWeb web, string fileName, string progId)
+        {
+            string extension = Path.GetExtension(fileName ?? string.Empty).TrimStart('.').ToLowerInvariant();
+            return extension.Length == 0 ? "icgen.png" : "ic" + extension + ".png";
+        }
+
         public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody)
         {
             using (SmtpClient client = new SmtpClient())

@@ -79,7 +79,7 @@ namespace Prisavel.SharePoint.Pages
       {
          base.OnInit(e);
          ddlType.Items.Add(new ListItem(RmdType.Bulk.ToString()));
-         ddlType.Items.Add(new ListItem(RmdType.Individual.ToString()));
+         ddlType.Items.Add(new ListItem(RmdType.Item.ToString()));
          ddlRecurrence.Items.Add(new ListItem("Hourly"));
          ddlRecurrence.Items.Add(new ListItem("Daily"));
          ddlRecurrence.Items.Add(new ListItem("Weekly"));

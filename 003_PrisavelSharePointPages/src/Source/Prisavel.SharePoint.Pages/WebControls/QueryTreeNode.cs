@@ -71,7 +71,7 @@ namespace Prisavel.SharePoint.Pages.WebControls
             }
             catch (Exception ex)
             {
-                Logging.ProductLog.WriteEntry("Query Builder", Logging.ProductLogCategory.Configuration, ex);
+                Prisavel.Logging.ProductLog.WriteEntry("Query Builder", Prisavel.Logging.ProductLogCategory.Configuration, ex);
             }
 
             string valueString = string.Empty;
@@ -333,7 +333,7 @@ namespace Prisavel.SharePoint.Pages.WebControls
             }
             catch (Exception ex)
             {
-                Logging.ProductLog.WriteEntry("Query Builder", Logging.ProductLogCategory.Configuration, ex);
+                Prisavel.Logging.ProductLog.WriteEntry("Query Builder", Prisavel.Logging.ProductLogCategory.Configuration, ex);
             }
         }
         #endregion

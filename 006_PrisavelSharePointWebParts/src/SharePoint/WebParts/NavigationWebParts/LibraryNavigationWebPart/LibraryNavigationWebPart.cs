@@ -14,7 +14,6 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using System.DirectoryServices;
-using Prisavel.SharePoint.Tools;
 using Prisavel.Serialization;
 using System.Web;
 
