@@ -128,7 +128,9 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                string id = SPContext.CurrentUserSetting ?? SiteData.Attr(Users, "CurrentUser");
+                string id = SPContext.CurrentUserSetting;
+                if (string.IsNullOrEmpty(id))
+                    id = SiteData.Attr(Users, "CurrentUser");
                 int userId;
                 if (int.TryParse(id, out userId))
                     return SiteUsers.GetByID(userId);

@@ -116,15 +116,15 @@ namespace Prisavel.Tests
         [Fact]
         public void RemindersAreStoredInTheirOrderAndFoundById()
         {
-            SPList tasks = SampleSite.Reset().Lists["Tasks"];
-            Assert.Null(RmdUtil.GetRmdConfigs(tasks));
+            SPList documents = SampleSite.Reset().Lists["Shared Documents"];
+            Assert.Null(RmdUtil.GetRmdConfigs(documents));
             RmdWeeklyRecurrence weekly = new RmdWeeklyRecurrence();
             weekly.DayOfWeek = DayOfWeek.Friday;
             weekly.StartHour = 8;
             RmdConfiguration first = Reminder(RmdType.Item, weekly, null), second = Reminder(RmdType.Bulk, new RmdMonthlyRecurrence(), null);
-            RmdUtil.SetRmdConfigs(tasks, new List<RmdConfiguration> { first, second });
+            RmdUtil.SetRmdConfigs(documents, new List<RmdConfiguration> { first, second });
 
-            List<RmdConfiguration> stored = RmdUtil.GetRmdConfigs(SampleSite.WebApplication().Sites.Cast<SPSite>().First().RootWeb.Lists["Tasks"]);
+            List<RmdConfiguration> stored = RmdUtil.GetRmdConfigs(SampleSite.WebApplication().Sites.Cast<SPSite>().First().RootWeb.Lists["Shared Documents"]);
             Assert.Equal(new[] { first.Id, second.Id }, stored.Select(r => r.Id));
             RmdWeeklyRecurrence read = Assert.IsType<RmdWeeklyRecurrence>(RmdUtil.FindReminder(first.Id, stored).Recurrence);
             Assert.Equal(DayOfWeek.Friday, read.DayOfWeek);

@@ -326,6 +326,8 @@ namespace Prisavel.SharePoint.WebParts
             int index = listUrl.LastIndexOf("/");
             if (index > -1)
                 result = listUrl.Substring(index + 1, listUrl.Length - index - 1);
+            else
+                result = listUrl;
 
             return result;
         }

@@ -196,6 +196,8 @@ namespace Prisavel.SharePoint.Pages
             pos = listUrl.LastIndexOf("/");
             if (pos > -1)
                 listName = listUrl.Substring(pos + 1, listUrl.Length - pos - 1);
+            else
+                listName = listUrl;
 
 
             return listName;
