@@ -17,11 +17,10 @@ namespace Microsoft.SharePoint.Utilities
             return context != null && context.Request.Form[Microsoft.SharePoint.WebControls.FormDigest.FieldName] == Microsoft.SharePoint.WebControls.FormDigest.Digest;
         }
 
-        /// <summary>The icon file (in /_layouts/images/) for a document, by its extension.</summary>
+        /// <summary>The icon file (in /_layouts/images/) for a document: the site has the generic one only.</summary>
         public static string MapToIcon(SPWeb web, string fileName, string progId)
         {
-            string extension = Path.GetExtension(fileName ?? string.Empty).TrimStart('.').ToLowerInvariant();
-            return extension.Length == 0 ? "icgen.png" : "ic" + extension + ".png";
+            return "icgen.gif";
         }
 
         public static bool SendEmail(SPWeb web, bool fAppendHtmlTag, bool fHtmlEncode, string to, string subject, string htmlBody)
