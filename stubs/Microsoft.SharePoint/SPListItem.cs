@@ -111,7 +111,10 @@ namespace Microsoft.SharePoint
                     case "FSObjType":
                         return IsFolder ? "1" : "0";
                     case "EncodedAbsUrl":
-                        return _list.ParentWeb.Site.WebApplication.Url + Uri.EscapeUriString(FileDirRef + "/" + FileLeafRef);
+                        // the URL of the zone the request came in on, as SharePoint's alternate access mappings give it
+                        System.Web.HttpContext http = System.Web.HttpContext.Current;
+                        string server = http == null ? _list.ParentWeb.Site.WebApplication.Url : http.Request.Url.GetLeftPart(UriPartial.Authority);
+                        return server + Uri.EscapeUriString(FileDirRef + "/" + FileLeafRef);
                 }
                 string raw = Raw(name);
                 return raw == null || field == null ? raw : field.GetFieldValue(raw);

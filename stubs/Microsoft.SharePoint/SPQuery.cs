@@ -141,6 +141,14 @@ namespace Microsoft.SharePoint
                 text = lookupId ? text.Substring(0, text.IndexOf(";#")) : text.Substring(text.IndexOf(";#") + 2);
             if (text == string.Empty)
                 text = null;
+            XElement valueElement = op.Element("Value");
+            string expected = valueElement == null ? null : valueElement.Element("Today") != null ? DateTime.Today.ToString("s") : valueElement.Value;
+            if ((name == "FileRef" || name == "FileDirRef") && text != null)
+            {
+                // a path matches with or without its leading slash
+                text = text.TrimStart('/');
+                expected = expected == null ? null : expected.TrimStart('/');
+            }
 
             switch (op.Name.LocalName)
             {
@@ -152,9 +160,7 @@ namespace Microsoft.SharePoint
             if (text == null)
                 return false;
 
-            XElement valueElement = op.Element("Value");
             string type = SiteData.Attr(valueElement, "Type") ?? "Text";
-            string expected = valueElement.Element("Today") != null ? DateTime.Today.ToString("s") : valueElement.Value;
             switch (op.Name.LocalName)
             {
                 case "BeginsWith":

@@ -69,6 +69,7 @@ namespace Prisavel.Tests
         [Fact]
         public void RegisteredProviderFindsConfiguredAssemblies()
         {
+            SampleSite.RestoreConfiguration();
             PluginManager manager = new PluginManager(new RegisteredAssemblyProvider());
             List<Plugin> plugins = manager.GetAllPlugins(new PluginQueryContext(typeof(IGreetingPlugin)));
             Plugin registered = Assert.Single(plugins);

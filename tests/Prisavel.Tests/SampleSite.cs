@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -13,6 +15,18 @@ namespace Prisavel.Tests
     /// <summary>A fresh copy of the sample site data for each test (the tests' config names site.xml).</summary>
     internal static class SampleSite
     {
+        // Mono's System.Web puts its own configuration system in place of the test domain's the first time its URL
+        // encoder runs (the remote client uses it), after which the tests' config file is no longer read: each test
+        // starts with the test domain's own configuration system again.
+        private static readonly FieldInfo _configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly object _testConfigSystem = _configSystem == null ? null : _configSystem.GetValue(null);
+
+        internal static void RestoreConfiguration()
+        {
+            if (_configSystem != null && _configSystem.GetValue(null) != _testConfigSystem)
+                _configSystem.SetValue(null, _testConfigSystem);
+        }
+
         internal static string DataFile
         {
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.xml"); }
@@ -25,6 +39,7 @@ namespace Prisavel.Tests
 
         internal static SPWeb Reset()
         {
+            RestoreConfiguration();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample-site.xml"), DataFile, true);
             if (Directory.Exists(MailFolder))
                 Directory.Delete(MailFolder, true);

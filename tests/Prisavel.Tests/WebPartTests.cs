@@ -37,7 +37,7 @@ namespace Prisavel.Tests
         public void LibraryNavigationShowsAMenuPerLinkWithItsItems()
         {
             string part = WebForm.Get("/").Html;
-            Assert.Contains("<a href=\"http://127.0.0.1:8080/Shared%20Documents/Handbook.txt\">", part);
+            Assert.Contains("<a href=\"" + RunningSite.Url("/Shared%20Documents/Handbook.txt") + "\">", part);
             Assert.Contains("<a href=\"http://127.0.0.1:8080/Lists/Tasks/DispForm.aspx?ID=2\">", part);
             Assert.DoesNotContain("DispForm.aspx?ID=3\"", part);
             Assert.Contains("LPNW_NavigateTo('" + RunningSite.Url("/Lists/Tasks/AllItems.aspx") + "')", part);
