@@ -70,8 +70,6 @@ namespace Microsoft.SharePoint
         public SPSite Site { get { return _site; } }
         public SPWeb Web { get { return _web; } }
         public SPList List { get { return _list; } }
-        public SPItem Item { get { return m_item; } }
-        public SPListItem ListItem { get { return m_item as SPListItem; } }
     }
 }
 

@@ -30,12 +30,10 @@ namespace Microsoft.SharePoint
     public class SPField
     {
         internal XElement Element;
-        private readonly SPFieldCollection _fields;
         private bool _showInEditForm = true;
 
         internal SPField(SPFieldCollection fields, XElement element)
         {
-            _fields = fields;
             Element = element;
         }
 
@@ -75,7 +73,6 @@ namespace Microsoft.SharePoint
         public string InternalName { get { return SiteData.Attr(Element, "Name"); } }
         public string StaticName { get { return SiteData.Attr(Element, "StaticName") ?? InternalName; } }
         public string Title { get { return SiteData.Attr(Element, "DisplayName") ?? InternalName; } }
-        public string Description { get { return SiteData.Attr(Element, "Description") ?? string.Empty; } }
         public string TypeAsString { get { return SiteData.Attr(Element, "Type"); } }
         public string SchemaXml { get { return Element.ToString(SaveOptions.DisableFormatting); } }
         public string TypeDisplayName { get { return TypeAsString; } }
@@ -102,7 +99,6 @@ namespace Microsoft.SharePoint
                 }
             }
         }
-        public SPFieldCollection ParentList { get { return _fields; } }
 
         public SPFieldType Type
         {
@@ -112,11 +108,6 @@ namespace Microsoft.SharePoint
                 return Enum.TryParse(TypeAsString, out type) ? type : SPFieldType.Invalid;
             }
         }
-
-        public bool Hidden { get { return Flag("Hidden"); } }
-        public bool Required { get { return Flag("Required"); } }
-        public bool ReadOnlyField { get { return Flag("ReadOnly"); } }
-        public bool Sealed { get { return Flag("Sealed"); } }
 
         public bool ShowInEditForm
         {
@@ -149,11 +140,6 @@ namespace Microsoft.SharePoint
                 control.FieldName = InternalName;
                 return control;
             }
-        }
-
-        private bool Flag(string name)
-        {
-            return string.Equals(SiteData.Attr(Element, name), "TRUE", StringComparison.OrdinalIgnoreCase);
         }
 
         internal void SetFieldBoolValue(string name, bool value)
@@ -277,9 +263,6 @@ namespace Microsoft.SharePoint
             get { return string.Equals(SiteData.Attr(Element, "Mult"), "TRUE", StringComparison.OrdinalIgnoreCase); }
             set { Element.SetAttributeValue("Mult", value ? "TRUE" : "FALSE"); }
         }
-
-        public string LookupList { get { return SiteData.Attr(Element, "List"); } }
-        public string LookupField { get { return SiteData.Attr(Element, "ShowField") ?? "Title"; } }
     }
 
     public class SPFieldCollection : IEnumerable
@@ -326,7 +309,6 @@ namespace Microsoft.SharePoint
         }
 
         public SPList List { get { return _list; } }
-        public int Count { get { return _fields.Count; } }
 
         internal SPField TryGet(string name)
         {
@@ -357,11 +339,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPField this[int index]
-        {
-            get { return _fields[index]; }
-        }
-
         public SPField GetField(string name)
         {
             SPField field = TryGet(name);
@@ -376,11 +353,6 @@ namespace Microsoft.SharePoint
             if (field == null)
                 throw new ArgumentException("Value does not fall within the expected range.");
             return field;
-        }
-
-        public bool ContainsField(string name)
-        {
-            return TryGet(name) != null;
         }
 
         public IEnumerator GetEnumerator()

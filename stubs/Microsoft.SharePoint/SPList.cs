@@ -93,7 +93,6 @@ namespace Microsoft.SharePoint
         public SPView DefaultView { get { return Views.Cast<SPView>().FirstOrDefault(v => v.DefaultView) ?? Views.Cast<SPView>().FirstOrDefault(); } }
         public string DefaultViewUrl { get { return DefaultView == null ? RootFolder.ServerRelativeUrl : DefaultView.ServerRelativeUrl; } }
         public SPContentTypeCollection ContentTypes { get { return new SPContentTypeCollection(Element); } }
-        public int ItemCount { get { return ItemElements.Count(); } }
 
         private string EditFormUrl
         {
@@ -116,11 +115,6 @@ namespace Microsoft.SharePoint
         public SPListItemCollection Items
         {
             get { return new SPListItemCollection(this, ItemElements.Select(e => new SPListItem(this, e))); }
-        }
-
-        public SPListItemCollection Folders
-        {
-            get { return new SPListItemCollection(this, ItemElements.Where(e => SiteData.Attr(e, "FSObjType") == "1").Select(e => new SPListItem(this, e))); }
         }
 
         public SPListItem GetItemById(int id)
@@ -160,8 +154,6 @@ namespace Microsoft.SharePoint
         {
             get { return _web.Element.Elements("List").Select(e => new SPList(_web, e)); }
         }
-
-        public int Count { get { return All.Count(); } }
 
         public SPList this[string title]
         {
@@ -213,7 +205,6 @@ namespace Microsoft.SharePoint
 
         /// <summary>The folder's URL relative to its web.</summary>
         public string Url { get { return _webRelativeUrl; } }
-        public string Name { get { return _webRelativeUrl.Substring(_webRelativeUrl.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get { return _list.ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + _webRelativeUrl; } }
 
         /// <summary>The folder's property bag, kept in its Properties element.</summary>
@@ -266,12 +257,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public override void Remove(object key)
-        {
-            base.Remove(key);
-            Write();
-        }
-
         private void Write()
         {
             XElement props = _owner.Element("Properties");
@@ -312,16 +297,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public uint RowLimit
-        {
-            get
-            {
-                XElement r = Element.Element("RowLimit");
-                return r == null ? 30u : uint.Parse(r.Value);
-            }
-        }
-
-        public string SchemaXml { get { return Element.ToString(SaveOptions.DisableFormatting); } }
     }
 
     public class SPViewCollection : IEnumerable
@@ -342,8 +317,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public int Count { get { return All.Count(); } }
-
         public SPView this[Guid id]
         {
             get
@@ -355,18 +328,13 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPView this[string title]
-        {
-            get { return All.FirstOrDefault(v => v.Title == title); }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return All.ToList().GetEnumerator();
         }
     }
 
-    public class SPViewFieldCollection : IEnumerable
+    public class SPViewFieldCollection
     {
         private readonly XElement _element;
 
@@ -375,16 +343,9 @@ namespace Microsoft.SharePoint
             _element = element ?? new XElement("ViewFields");
         }
 
-        public int Count { get { return _element.Elements("FieldRef").Count(); } }
-
         public string SchemaXml
         {
             get { return string.Concat(_element.Elements("FieldRef").Select(f => f.ToString(SaveOptions.DisableFormatting))); }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return _element.Elements("FieldRef").Select(f => SiteData.Attr(f, "Name")).ToList().GetEnumerator();
         }
     }
 

@@ -182,9 +182,7 @@ namespace Microsoft.SharePoint
         }
 
         public string Name { get { return _item.FileLeafRef; } }
-        public string Url { get { return _item.Url; } }
         public string ServerRelativeUrl { get { return _item.FileDirRef + "/" + _item.FileLeafRef; } }
-        public SPListItem Item { get { return _item; } }
 
         public byte[] OpenBinary()
         {
@@ -273,8 +271,6 @@ namespace Microsoft.SharePoint
         {
             get { return _web.Users.Elements("User").Select(e => new SPUser(_web, e)); }
         }
-
-        public int Count { get { return All.Count(); } }
 
         public SPUser this[string loginName]
         {

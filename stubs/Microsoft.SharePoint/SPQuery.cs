@@ -20,13 +20,6 @@ namespace Microsoft.SharePoint
         {
         }
 
-        public SPQuery(SPView view)
-        {
-            _query = view.Query;
-            _viewFields = view.ViewFields.SchemaXml;
-            _rowLimit = view.RowLimit;
-        }
-
         public string Query
         {
             get { return _query; }

@@ -14,7 +14,7 @@ namespace Microsoft.SharePoint
         internal readonly XElement Element;
         private SPWebApplication _webApplication;
 
-        /// <summary>Opens the site of the site data file whose URL starts the given one.</summary>
+        /// <summary>Opens the site collection of the site data file (it holds one).</summary>
         public SPSite(string requestUrl)
             : this(SiteData.Open(), null)
         {
@@ -52,11 +52,6 @@ namespace Microsoft.SharePoint
         public SPWebCollection AllWebs
         {
             get { return new SPWebCollection(Element.Descendants("Web").Select(e => new SPWeb(this, e))); }
-        }
-
-        public SPWeb OpenWeb()
-        {
-            return RootWeb;
         }
 
         public SPWeb OpenWeb(string serverRelativeUrl)
@@ -192,8 +187,6 @@ namespace Microsoft.SharePoint
         {
             _items = items.Cast<object>().ToList();
         }
-
-        public int Count { get { return _items.Count; } }
 
         public IEnumerator GetEnumerator()
         {

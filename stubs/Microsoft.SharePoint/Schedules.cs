@@ -51,7 +51,6 @@ namespace Microsoft.SharePoint
     {
         private int _beginSecond;
         private int _endSecond;
-        private int _interval = 1;
 
         public int BeginSecond
         {
@@ -63,12 +62,6 @@ namespace Microsoft.SharePoint
         {
             get { return _endSecond; }
             set { _endSecond = value; }
-        }
-
-        public int Interval
-        {
-            get { return _interval; }
-            set { _interval = value; }
         }
     }
 }

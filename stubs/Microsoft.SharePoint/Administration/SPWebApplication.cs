@@ -26,8 +26,6 @@ namespace Microsoft.SharePoint.Administration
 
         internal XElement Element { get { return Data.Root.Element("WebApplication"); } }
 
-        public Guid Id { get { return SiteData.GuidAttr(Element, "Id"); } }
-        public string Name { get { return SiteData.Attr(Element, "Name"); } }
         internal string Url { get { return SiteData.Attr(Element, "Url").TrimEnd('/'); } }
 
         public SPSiteCollection Sites
@@ -87,7 +85,6 @@ namespace Microsoft.SharePoint.Administration
         private string _title;
         private SPSchedule _schedule;
         private SPWebApplication _webApplication;
-        private int _progress;
 
         public SPJobDefinition()
         {
@@ -98,8 +95,6 @@ namespace Microsoft.SharePoint.Administration
             _name = name;
             _webApplication = webApplication;
         }
-
-        public Guid Id { get { return _id; } }
 
         public string Name
         {
@@ -124,19 +119,13 @@ namespace Microsoft.SharePoint.Administration
             get { return _webApplication; }
         }
 
-        /// <summary>The last progress the job reported, in percent.</summary>
-        internal int Progress
-        {
-            get { return _progress; }
-        }
-
         public virtual void Execute(Guid targetInstanceId)
         {
         }
 
+        /// <summary>The timer stand-in shows no progress.</summary>
         protected void UpdateProgress(int percentage)
         {
-            _progress = percentage;
         }
 
         internal static SPJobDefinition Load(SPWebApplication webApplication, XElement e)
