@@ -58,12 +58,13 @@ namespace Microsoft.SharePoint
 
         public string Url
         {
-            get { return (FileDirRef + "/" + FileLeafRef).Substring(_list.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length + 1); }
+            get { return FileRef.Substring(_list.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length + 1); }
         }
 
         internal bool IsFolder { get { return Raw("FSObjType") == "1"; } }
         internal string FileLeafRef { get { return Raw("FileLeafRef") ?? ID + "_.000"; } }
         internal string FileDirRef { get { return Raw("FileDirRef") ?? _list.RootFolder.ServerRelativeUrl; } }
+        internal string FileRef { get { return FileDirRef + "/" + FileLeafRef; } }
 
         public SPContentType ContentType
         {
@@ -105,7 +106,7 @@ namespace Microsoft.SharePoint
                     case "FileDirRef":
                         return FileDirRef;
                     case "FileRef":
-                        return FileDirRef + "/" + FileLeafRef;
+                        return FileRef;
                     case "ContentType":
                         return ContentType.Name;
                     case "FSObjType":
@@ -114,7 +115,7 @@ namespace Microsoft.SharePoint
                         // the URL of the zone the request came in on, as SharePoint's alternate access mappings give it
                         System.Web.HttpContext http = System.Web.HttpContext.Current;
                         string server = http == null ? _list.ParentWeb.Site.WebApplication.Url : http.Request.Url.GetLeftPart(UriPartial.Authority);
-                        return server + Uri.EscapeUriString(FileDirRef + "/" + FileLeafRef);
+                        return server + Uri.EscapeUriString(FileRef);
                 }
                 string raw = Raw(name);
                 return raw == null || field == null ? raw : field.GetFieldValue(raw);
@@ -182,7 +183,7 @@ namespace Microsoft.SharePoint
         }
 
         public string Name { get { return _item.FileLeafRef; } }
-        public string ServerRelativeUrl { get { return _item.FileDirRef + "/" + _item.FileLeafRef; } }
+        public string ServerRelativeUrl { get { return _item.FileRef; } }
 
         public byte[] OpenBinary()
         {

@@ -146,23 +146,22 @@ namespace Microsoft.SharePoint
         /// <summary>The item of a file or list item, by its server-relative URL.</summary>
         public SPListItem GetListItem(string serverRelativeUrl)
         {
-            SPList list = GetList(serverRelativeUrl);
-            foreach (SPListItem item in list.Items)
-            {
-                if (string.Equals(Uri.UnescapeDataString(serverRelativeUrl), item.FileDirRef + "/" + item.FileLeafRef, StringComparison.OrdinalIgnoreCase))
-                    return item;
-            }
-            throw new SPException("The file " + serverRelativeUrl + " does not exist.");
+            SPListItem item = FindListItem(serverRelativeUrl);
+            if (item == null)
+                throw new SPException("The file " + serverRelativeUrl + " does not exist.");
+            return item;
         }
 
-        public SPList GetList(string serverRelativeUrl)
+        /// <summary>The item at a server-relative URL (encoded or not), or null.</summary>
+        internal SPListItem FindListItem(string serverRelativeUrl)
         {
+            string path = "/" + Uri.UnescapeDataString(serverRelativeUrl).Trim('/');
             foreach (SPList list in Lists)
             {
-                if (serverRelativeUrl.TrimEnd('/').StartsWith(list.RootFolder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase))
-                    return list;
+                if (path.StartsWith(list.RootFolder.ServerRelativeUrl + "/", StringComparison.OrdinalIgnoreCase))
+                    return list.Items.Cast<SPListItem>().FirstOrDefault(i => string.Equals(i.FileRef, path, StringComparison.OrdinalIgnoreCase));
             }
-            throw new SPException("The list " + serverRelativeUrl + " does not exist.");
+            return null;
         }
 
         public void Dispose()

@@ -48,7 +48,7 @@ namespace Microsoft.SharePoint.ApplicationRuntime
             {
                 string folder = path.Substring(0, path.LastIndexOf('/'));
                 bool folderExists = string.Equals(folder, library.RootFolder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase)
-                    || library.Items.Cast<SPListItem>().Any(i => i.IsFolder && string.Equals(i.FileDirRef + "/" + i.FileLeafRef, folder, StringComparison.OrdinalIgnoreCase));
+                    || library.Items.Cast<SPListItem>().Any(i => i.IsFolder && string.Equals(i.FileRef, folder, StringComparison.OrdinalIgnoreCase));
                 if (!folderExists)
                 {
                     response.StatusCode = 409;

@@ -176,7 +176,7 @@ namespace Microsoft.SharePoint.SoapServer
                     item = list.GetItemById(int.Parse(id, CultureInfo.InvariantCulture));
                     if (item.IsFolder)
                     {
-                        string folder = item.FileDirRef + "/" + item.FileLeafRef + "/";
+                        string folder = item.FileRef + "/";
                         foreach (SPListItem inside in list.Items.Cast<SPListItem>().Where(i => (i.FileDirRef + "/").StartsWith(folder, StringComparison.OrdinalIgnoreCase)).ToList())
                             inside.Element.Remove();
                     }
@@ -198,15 +198,7 @@ namespace Microsoft.SharePoint.SoapServer
         internal static SPListItem FindFile(SPWeb web, string url)
         {
             Uri absolute;
-            string path = Uri.TryCreate(url, UriKind.Absolute, out absolute) ? absolute.AbsolutePath : url;
-            path = "/" + Uri.UnescapeDataString(path).Trim('/');
-            foreach (SPList list in web.Lists)
-            {
-                if (!path.StartsWith(list.RootFolder.ServerRelativeUrl + "/", StringComparison.OrdinalIgnoreCase))
-                    continue;
-                return list.Items.Cast<SPListItem>().FirstOrDefault(i => string.Equals(i.FileDirRef + "/" + i.FileLeafRef, path, StringComparison.OrdinalIgnoreCase));
-            }
-            return null;
+            return web.FindListItem(Uri.TryCreate(url, UriKind.Absolute, out absolute) ? absolute.AbsolutePath : url);
         }
 
         private static SPFolder FolderAt(SPList list, string serverRelativeUrl)
