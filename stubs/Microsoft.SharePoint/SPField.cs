@@ -308,24 +308,11 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPList List { get { return _list; } }
-
         internal SPField TryGet(string name)
         {
             return _fields.FirstOrDefault(f => f.InternalName == name)
                 ?? _fields.FirstOrDefault(f => f.Title == name)
                 ?? _fields.FirstOrDefault(f => f.StaticName == name);
-        }
-
-        public SPField this[string displayName]
-        {
-            get
-            {
-                SPField field = _fields.FirstOrDefault(f => f.Title == displayName);
-                if (field == null)
-                    throw new ArgumentException("Value does not fall within the expected range.");
-                return field;
-            }
         }
 
         public SPField this[Guid id]

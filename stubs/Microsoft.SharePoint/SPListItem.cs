@@ -56,11 +56,6 @@ namespace Microsoft.SharePoint
             get { return _list.BaseType == SPBaseType.DocumentLibrary || IsFolder ? FileLeafRef : Title; }
         }
 
-        public string Url
-        {
-            get { return FileRef.Substring(_list.ParentWeb.ServerRelativeUrl.TrimEnd('/').Length + 1); }
-        }
-
         internal bool IsFolder { get { return Raw("FSObjType") == "1"; } }
         internal string FileLeafRef { get { return Raw("FileLeafRef") ?? ID + "_.000"; } }
         internal string FileDirRef { get { return Raw("FileDirRef") ?? _list.RootFolder.ServerRelativeUrl; } }
@@ -165,12 +160,6 @@ namespace Microsoft.SharePoint
             this["Modified"] = now;
             _list.Data.Save();
         }
-
-        public void Delete()
-        {
-            Element.Remove();
-            _list.Data.Save();
-        }
     }
 
     public class SPFile
@@ -181,9 +170,6 @@ namespace Microsoft.SharePoint
         {
             _item = item;
         }
-
-        public string Name { get { return _item.FileLeafRef; } }
-        public string ServerRelativeUrl { get { return _item.FileRef; } }
 
         public byte[] OpenBinary()
         {

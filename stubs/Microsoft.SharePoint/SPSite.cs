@@ -93,7 +93,6 @@ namespace Microsoft.SharePoint
         internal SiteData Data { get { return _site.Data; } }
 
         public Guid ID { get { return SiteData.GuidAttr(Element, "Id"); } }
-        public string Title { get { return SiteData.Attr(Element, "Title"); } }
         public string ServerRelativeUrl { get { return SiteData.Attr(Element, "ServerRelativeUrl") ?? "/"; } }
         public string Url { get { return (_site.WebApplication.Url + ServerRelativeUrl).TrimEnd('/'); } }
         public SPSite Site { get { return _site; } }

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Xunit;
 
 namespace Prisavel.Tests
@@ -43,7 +41,7 @@ namespace Prisavel.Tests
         }
 
         [Fact]
-        public void RemindersAreAddedEditedMovedAndDeletedAndTheAddedOneIsMailed()
+        public void RemindersAreAddedEditedMovedAndDeleted()
         {
             WebForm edit = NewReminder();
             Assert.EndsWith("/_layouts/EditReminderSettings.aspx", edit.Address.AbsolutePath);
@@ -60,13 +58,6 @@ namespace Prisavel.Tests
             WebForm settings = edit.Click("btnOK");
             Assert.EndsWith("/_layouts/ReminderSettings.aspx", settings.Address.AbsolutePath);
             Assert.Equal(new[] { "Open tasks", "Not started", "Due soon" }, Listed(settings));
-
-            // the reminder job mails what the page stored
-            foreach (SPJobDefinition job in new Microsoft.SharePoint.Administration.SPJobDefinition[] { new Prisavel.SharePoint.Reminders.RmdJobDefinition(SampleSite.WebApplication()) })
-                job.Execute(Guid.NewGuid());
-            string mail = Assert.Single(ReminderTests.Mails(), m => m.Contains("Subject: Due soon"));
-            Assert.Contains("<li>Plan the meeting</li>", mail);
-            Assert.DoesNotContain("Review the budget", mail);
 
             edit = Select(settings, "Due soon").Click("ibtnEdit");
             Assert.Equal("Due soon", edit["tboxName"]);

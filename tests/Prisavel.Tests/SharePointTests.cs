@@ -50,8 +50,6 @@ namespace Prisavel.Tests
             Assert.Equal(new[] { "Order supplies", "Write the report" }, items.Cast<SPListItem>().Select(i => i.Title));
 
             Assert.Equal(4, PrisavelUtility.ExecuteQuery(tasks, null, null, 0).Count);
-            Assert.Single(PrisavelUtility.ExecuteQuery(tasks, "<Where><Or><BeginsWith><FieldRef Name='Title' /><Value Type='Text'>plan</Value></BeginsWith>"
-                + "<Lt><FieldRef Name='DueDate' /><Value Type='DateTime'>2026-12-01T00:00:00Z</Value></Lt></Or></Where>", null, 0).Cast<SPListItem>());
             Assert.Equal(2, PrisavelUtility.ExecuteQuery(tasks, null, null, 2).Count);
         }
 

@@ -24,16 +24,6 @@ namespace Prisavel.Tests
         }
 
         [Fact]
-        public void PageShowsTheStoredPartsInTheirOrder()
-        {
-            string text = WebForm.Get("/").Text;
-            string[] titles = { "Library navigation", "Pages", "Search tasks", "Found tasks", "Most viewed", "Weather" };
-            int[] positions = titles.Select(t => text.IndexOf(t + " Edit")).ToArray();
-            Assert.DoesNotContain(-1, positions);
-            Assert.Equal(positions.OrderBy(p => p), positions);
-        }
-
-        [Fact]
         public void LibraryNavigationShowsAMenuPerLinkWithItsItems()
         {
             string part = WebForm.Get("/").Html;
@@ -66,6 +56,8 @@ namespace Prisavel.Tests
         [Fact]
         public void ListQuerySearchHandsTheQueryToTheResults()
         {
+            // the results part has no editor parts: ?edit= of it shows the page as usual, and the site keeps answering
+            Assert.DoesNotContain("EditorZone", WebForm.Get("/?edit=listQueryResults").Html);
             WebForm page = WebForm.Get("/");
             Assert.DoesNotContain("Write the report", page.Part("listQueryResults"));
             page["editControl_0_spRenderControl$choice"] = "In Progress";

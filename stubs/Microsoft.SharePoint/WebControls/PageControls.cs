@@ -22,11 +22,6 @@ namespace Microsoft.SharePoint.WebControls
             get { return SPContext.Current.Web; }
         }
 
-        public SPSite Site
-        {
-            get { return SPContext.Current.Site; }
-        }
-
         /// <summary>The object whose rights the page checks.</summary>
         protected object PageTarget
         {
@@ -96,18 +91,11 @@ namespace Microsoft.SharePoint.WebControls
     public class ScriptLink : Control
     {
         private string _name;
-        private bool _localizable = true;
 
         public string Name
         {
             get { return _name; }
             set { _name = value; }
-        }
-
-        public bool Localizable
-        {
-            get { return _localizable; }
-            set { _localizable = value; }
         }
 
         protected override void Render(HtmlTextWriter writer)

@@ -42,15 +42,17 @@ namespace Microsoft.SharePoint.WebPartPages
             {
                 System.Web.UI.WebControls.WebParts.WebPart part = CreatePart(stored);
                 string id = SiteData.Attr(stored, "ID");
+                // Mono's WebPart is not IWebEditable: only a part that implements it itself has editor parts
+                bool editable = typeof(IWebEditable).IsAssignableFrom(part.GetType());
                 WebPartZone.Controls.Add(new LiteralControl(string.Format(
-                    "<div class=\"ms-WPHeader\"><h3 class=\"ms-WPTitle\">{0}</h3><a class=\"ms-WPEdit\" href=\"?edit={1}\">Edit</a></div><div class=\"ms-WPBody\" id=\"WebPart_{1}\">",
-                    HttpUtility.HtmlEncode(part.Title), HttpUtility.UrlEncode(id))));
+                    "<div class=\"ms-WPHeader\"><h3 class=\"ms-WPTitle\">{0}</h3>{2}</div><div class=\"ms-WPBody\" id=\"WebPart_{1}\">",
+                    HttpUtility.HtmlEncode(part.Title), HttpUtility.UrlEncode(id), editable ? "<a class=\"ms-WPEdit\" href=\"?edit=" + HttpUtility.UrlEncode(id) + "\">Edit</a>" : string.Empty)));
                 WebPartZone.Controls.Add(part);
                 WebPartZone.Controls.Add(new LiteralControl("</div>"));
-                if (id == editId)
+                if (id == editId && editable)
                     _editedPart = part;
             }
-            if (_editedPart is IWebEditable)
+            if (_editedPart != null)
                 AddEditors();
             LoadComplete += delegate { ConnectParts(); };
         }
