@@ -45,8 +45,8 @@ namespace Microsoft.SharePoint.WebPartPages
                 // Mono's WebPart is not IWebEditable: only a part that implements it itself has editor parts
                 bool editable = typeof(IWebEditable).IsAssignableFrom(part.GetType());
                 WebPartZone.Controls.Add(new LiteralControl(string.Format(
-                    "<div class=\"ms-WPHeader\"><h3 class=\"ms-WPTitle\">{0}</h3>{2}</div><div class=\"ms-WPBody\" id=\"WebPart_{1}\">",
-                    HttpUtility.HtmlEncode(part.Title), HttpUtility.UrlEncode(id), editable ? "<a class=\"ms-WPEdit\" href=\"?edit=" + HttpUtility.UrlEncode(id) + "\">Edit</a>" : string.Empty)));
+                    "<div class=\"ms-WPHeader\"><h3 class=\"ms-WPTitle\">{0}</h3>" + (editable ? "<a class=\"ms-WPEdit\" href=\"?edit={1}\">Edit</a>" : string.Empty) + "</div><div class=\"ms-WPBody\" id=\"WebPart_{1}\">",
+                    HttpUtility.HtmlEncode(part.Title), HttpUtility.UrlEncode(id))));
                 WebPartZone.Controls.Add(part);
                 WebPartZone.Controls.Add(new LiteralControl("</div>"));
                 if (id == editId && editable)
