@@ -143,81 +143,78 @@ namespace Prisavel.SharePoint.WebControls
             base.OnLoad(e);
             SPField fld = null;
 
-            using (SPWeb web = _list.ParentWeb)
-            {
-                SPContext ctx = SPContext.GetContext(this.Context, 0, _list.ID, web);
+            SPContext ctx = SPContext.GetContext(this.Context, 0, _list.ID, _list.ParentWeb);
      
-                SPItem item = _list.Items.Add();
-                _fiContextItem.SetValue(ctx, item);
-                _fiContextItemIdSet.SetValue(ctx, true);
+            SPItem item = _list.Items.Add();
+            _fiContextItem.SetValue(ctx, item);
+            _fiContextItemIdSet.SetValue(ctx, true);
+            
+            SPList list = ctx.List;
+
+            if (!list.DoesUserHavePermissions(SPBasePermissions.AddListItems))
+            {
+                SPBasePermissions permission = (SPBasePermissions)_fiListPermission.GetValue(list);
+                permission = permission | SPBasePermissions.AddListItems;
+
+                _fiListPermission.SetValue(list, permission);
+            }
+
+            fld = GetField();
+
+            _miSetBoolValue.Invoke(fld, new object[]{"Sealed", false});
+            _miSetBoolValue.Invoke(fld, new object[] { "Hidden", false });
+            _miSetBoolValue.Invoke(fld, new object[] { "Required", false });
+            _miSetBoolValue.Invoke(fld, new object[] { "ReadOnly", false });
+
+            fld.ShowInEditForm = true;
+
+            if (fld.Type != SPFieldType.Integer &&
+                fld.Type != SPFieldType.File &&
+                fld.Type != SPFieldType.Computed &&
+                fld.Type != SPFieldType.Calculated &&
+                fld.Type != SPFieldType.Attachments &&
+                !fld.Id.Equals(SPBuiltInFieldId._CopySource) &&
+                !fld.Id.Equals(SPBuiltInFieldId._ModerationStatus))
+            {
+                _bfc = fld.FieldRenderingControl;
+            }
+
+            if (_bfc != null)
+            {
+                _bfc.ID = this.ID + "spRenderControl";
+
+                _bfc.FieldName = fld.InternalName;
                 
-                SPList list = ctx.List;
+                _fiSpField.SetValue(_bfc, fld);
 
-                if (!list.DoesUserHavePermissions(SPBasePermissions.AddListItems))
+                _bfc.ControlMode = SPControlMode.New;
+                _bfc.RenderContext = ctx;
+                _bfc.ItemContext = ctx;
+
+                this.Controls.Add(_bfc);
+                _bfc.Visible = true;
+
+                SetValue();
+            }
+            else 
+            {
+                _tbox = new TextBox();
+                _tbox.TextMode = TextBoxMode.MultiLine;
+                _tbox.ID = this.ID + "_tbox";
+                _tbox.Attributes["style"] = "height:50px;width:300px";
+
+                if (!this.Page.IsPostBack)
                 {
-                    SPBasePermissions permission = (SPBasePermissions)_fiListPermission.GetValue(list);
-                    permission = permission | SPBasePermissions.AddListItems;
+                    if (string.IsNullOrEmpty(_value))
+                        _value = fld.DefaultValue;
+                    if (string.IsNullOrEmpty(_value))
+                        _value = string.Empty;
 
-                    _fiListPermission.SetValue(list, permission);
+                    _tbox.Text = _value;
                 }
 
-                fld = GetField();
+                this.Controls.Add(_tbox);
 
-                _miSetBoolValue.Invoke(fld, new object[]{"Sealed", false});
-                _miSetBoolValue.Invoke(fld, new object[] { "Hidden", false });
-                _miSetBoolValue.Invoke(fld, new object[] { "Required", false });
-                _miSetBoolValue.Invoke(fld, new object[] { "ReadOnly", false });
-
-                fld.ShowInEditForm = true;
-
-                if (fld.Type != SPFieldType.Integer &&
-                    fld.Type != SPFieldType.File &&
-                    fld.Type != SPFieldType.Computed &&
-                    fld.Type != SPFieldType.Calculated &&
-                    fld.Type != SPFieldType.Attachments &&
-                    !fld.Id.Equals(SPBuiltInFieldId._CopySource) &&
-                    !fld.Id.Equals(SPBuiltInFieldId._ModerationStatus))
-                {
-                    _bfc = fld.FieldRenderingControl;
-                }
-
-                if (_bfc != null)
-                {
-                    _bfc.ID = this.ID + "spRenderControl";
-
-                    _bfc.FieldName = fld.InternalName;
-                    
-                    _fiSpField.SetValue(_bfc, fld);
-
-                    _bfc.ControlMode = SPControlMode.New;
-                    _bfc.RenderContext = ctx;
-                    _bfc.ItemContext = ctx;
-
-                    this.Controls.Add(_bfc);
-                    _bfc.Visible = true;
-
-                    SetValue();
-                }
-                else 
-                {
-                    _tbox = new TextBox();
-                    _tbox.TextMode = TextBoxMode.MultiLine;
-                    _tbox.ID = this.ID + "_tbox";
-                    _tbox.Attributes["style"] = "height:50px;width:300px";
-
-                    if (!this.Page.IsPostBack)
-                    {
-                        if (string.IsNullOrEmpty(_value))
-                            _value = fld.DefaultValue;
-                        if (string.IsNullOrEmpty(_value))
-                            _value = string.Empty;
-
-                        _tbox.Text = _value;
-                    }
-
-                    this.Controls.Add(_tbox);
-
-                }
             }
 
         }

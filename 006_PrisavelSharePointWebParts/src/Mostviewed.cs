@@ -191,7 +191,7 @@ namespace Prisavel.SharePoint.WebParts
                         int index = -1;
                         if (workDocUrl.Length > 7)
                         {
-                            workDocUrl = workDocUrl.Remove(0, 7);
+                            workDocUrl = workDocUrl.Remove(0, workDocUrl.IndexOf("://") + 3);
                             index = workDocUrl.IndexOf('/');
 
                             if (index > -1)

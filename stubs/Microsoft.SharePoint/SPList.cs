@@ -52,14 +52,23 @@ namespace Microsoft.SharePoint
 
     public class SPList
     {
-        internal readonly XElement Element;
+        private readonly XElement _element;
         private readonly SPWeb _web;
         private SPBasePermissions m_EffectivePermMask = SPBasePermissions.FullMask;
 
         internal SPList(SPWeb web, XElement element)
         {
             _web = web;
-            Element = element;
+            _element = element;
+        }
+
+        internal XElement Element
+        {
+            get
+            {
+                _web.EnsureNotDisposed();
+                return _element;
+            }
         }
 
         internal SiteData Data { get { return _web.Data; } }

@@ -81,13 +81,30 @@ namespace Microsoft.SharePoint
 
     public class SPWeb : IDisposable
     {
-        internal readonly XElement Element;
+        private readonly XElement _element;
         private readonly SPSite _site;
+        private bool _disposed;
 
         internal SPWeb(SPSite site, XElement element)
         {
             _site = site;
-            Element = element;
+            _element = element;
+        }
+
+        internal XElement Element
+        {
+            get
+            {
+                EnsureNotDisposed();
+                return _element;
+            }
+        }
+
+        /// <summary>As in SharePoint, a web cannot be used once it is disposed, nor the lists taken from it.</summary>
+        internal void EnsureNotDisposed()
+        {
+            if (_disposed)
+                throw new InvalidOperationException("Trying to use an SPWeb object that has been closed or disposed.");
         }
 
         internal SiteData Data { get { return _site.Data; } }
@@ -165,6 +182,7 @@ namespace Microsoft.SharePoint
 
         public void Dispose()
         {
+            _disposed = true;
         }
     }
 

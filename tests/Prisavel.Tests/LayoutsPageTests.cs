@@ -95,6 +95,14 @@ namespace Prisavel.Tests
         }
 
         [Fact]
+        public void BuildButtonsHandTheListAddressToTheirScriptAsAString()
+        {
+            SampleSite.Store(data => data.Descendants("List").First(l => (string)l.Attribute("Id") == TasksId).SetAttributeValue("Title", "Ann's tasks"));
+            string html = NewReminder().Html;
+            Assert.Contains("ReminderSettings_LaunchQueryBuilder(&#39;ctl00_PlaceHolderMain_tboxQuery&#39;, &#39;/Ann\\u0027s tasks&#39;", html);
+        }
+
+        [Fact]
         public void FillFromViewAndTestShowTheRenderedItems()
         {
             WebForm edit = NewReminder();

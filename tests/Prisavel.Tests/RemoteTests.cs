@@ -88,6 +88,10 @@ namespace Prisavel.Tests
             byId.Id = document.Id;
             byId.PullBinary = true;
             Assert.Equal("remote notes", Encoding.UTF8.GetString(documents.GetItem(byId).Item.Binary));
+            // an upload releases its connection: the next one does not wait for it
+            upload.Item.Binary = Encoding.UTF8.GetBytes("revised notes");
+            documents.UpdateItem(upload);
+            Assert.Equal("revised notes", Encoding.UTF8.GetString(documents.GetItem(byId).Item.Binary));
             SPGetItemByUriRequest byUri = new SPGetItemByUriRequest();
             byUri.Uri = RunningSite.Url("/Shared%20Documents/Handbook.txt");
             Assert.Equal("Handbook", documents.GetItem(byUri).Item.Name);

@@ -46,6 +46,14 @@ namespace Prisavel.Tests
             return WebApplication().Sites.Cast<SPSite>().First().RootWeb;
         }
 
+        /// <summary>Changes the data file.</summary>
+        internal static void Store(Action<XDocument> change)
+        {
+            XDocument data = XDocument.Load(DataFile);
+            change(data);
+            data.Save(DataFile);
+        }
+
         internal static SPWebApplication WebApplication()
         {
             return SPWebApplication.Lookup(null);

@@ -31,6 +31,10 @@ namespace Prisavel.Tests
             Assert.Contains("<a href=\"http://127.0.0.1:8080/Lists/Tasks/DispForm.aspx?ID=2\">", part);
             Assert.DoesNotContain("DispForm.aspx?ID=3\"", part);
             Assert.Contains("LPNW_NavigateTo('" + RunningSite.Url("/Lists/Tasks/AllItems.aspx") + "')", part);
+
+            // an item's title is text, not markup
+            SampleSite.Store(data => data.Descendants("Item").Elements("Title").First(t => t.Value == "Write the report").Value = "Order sizes <S> and <M>");
+            Assert.Contains("Order sizes <S> and <M>", WebForm.Get("/").Part("libraryNavigation"));
         }
 
         [Fact]
@@ -38,8 +42,10 @@ namespace Prisavel.Tests
         {
             WebForm edit = WebForm.Get("/?edit=libraryNavigation");
             Assert.Contains("listUrl=\"/Shared Documents\"", edit["lnwpEditorViewState"]);
-            edit["lnwpEditorViewState"] = "<Links><LibNavLink title=\"Pages\" listUrl=\"/Pages\" displayField=\"Title\" /><LibNavLink title=\"Gone\" listUrl=\"/Archive\" /></Links>";
-            string part = edit.Click("EditorOk").Part("libraryNavigation");
+            edit["lnwpEditorViewState"] = "<Links><LibNavLink title=\"Ann's pages\" listUrl=\"/Pages\" displayField=\"Title\" /><LibNavLink title=\"Gone\" listUrl=\"/Archive\" /></Links>";
+            WebForm page = edit.Click("EditorOk");
+            Assert.Contains(",0,-8,'Ann\\u0027s pages');", page.Html);
+            string part = page.Part("libraryNavigation");
             Assert.Contains("Holiday schedule", part);
             Assert.DoesNotContain("Handbook", part);
             Assert.Contains("List 'Archive' does not exist", part);
@@ -49,8 +55,9 @@ namespace Prisavel.Tests
         [Fact]
         public void PagesNavigationGroupsThePagesByContentSource()
         {
+            SampleSite.Store(data => data.Descendants("WebPart").First(p => (string)p.Attribute("ID") == "pagesNavigation").SetAttributeValue("Title", "Pages <A-Z>"));
             string part = WebForm.Get("/").Part("pagesNavigation");
-            Assert.Matches("News .*Policies .*Holiday schedule .*Welcome .*Travel policy", part);
+            Assert.Matches("News .*Policies .*Pages <A-Z> .*Holiday schedule .*Welcome .*Travel policy", part);
         }
 
         [Fact]

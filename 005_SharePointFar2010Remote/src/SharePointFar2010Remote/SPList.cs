@@ -885,7 +885,7 @@ namespace Prisavel.SharePoint.Remote
                 }
             }
 
-            req.GetResponse();
+            req.GetResponse().Close();
         }
 
         private XmlNode CreateListItemNode(SPItem item, string command, string rootFolder)

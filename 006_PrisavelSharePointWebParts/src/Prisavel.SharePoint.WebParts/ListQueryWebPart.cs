@@ -33,6 +33,7 @@ namespace Prisavel.SharePoint.WebParts
         string _errorMessage = null;
 
         SPList _list = null;
+        SPWeb _web = null;
         Button _btnSearch = null;
         XmlDocument _xDocQuery = null;        
         List<InputField> _inputFields = null;
@@ -176,6 +177,14 @@ namespace Prisavel.SharePoint.WebParts
                 base.Render(writer);
         }
 
+        // closes the web that GetList opened for the list
+        protected override void OnUnload(EventArgs e)
+        {
+            if (_web != null)
+                _web.Dispose();
+            base.OnUnload(e);
+        }
+
         #endregion
 
         #region Event Handlers
@@ -191,10 +200,7 @@ namespace Prisavel.SharePoint.WebParts
             data.IsNew = true;
             data.PageSize = PageSize;
             
-            using (SPWeb web = _list.ParentWeb)
-            {
-                data.WebId = web.ID;
-            }
+            data.WebId = _list.ParentWeb.ID;
             data.Query = BuildQuery();
 
             CurrentQuery = data;
@@ -301,11 +307,9 @@ namespace Prisavel.SharePoint.WebParts
         private SPList GetList()
         {
             SPSite site = Microsoft.SharePoint.WebControls.SPControl.GetContextSite(Context);
-            using (SPWeb web = site.OpenWeb(GetWebUrl(ListUrl)))
-            {
-                string listName = GetListName(ListUrl);
-                return web.Lists[listName];
-            }
+            _web = site.OpenWeb(GetWebUrl(ListUrl));
+            string listName = GetListName(ListUrl);
+            return _web.Lists[listName];
         }
 
         private string GetWebUrl(string listUrl)

@@ -123,10 +123,8 @@ namespace Prisavel.Extensibility
         {
             if (IconBinary != null)
             {
-                using (MemoryStream ms = new MemoryStream(IconBinary))
-                {
-                    return new Bitmap(ms);
-                }
+                // the bitmap reads its stream for as long as it lives: the stream is not closed here
+                return new Bitmap(new MemoryStream(IconBinary));
             }
 
             return null;

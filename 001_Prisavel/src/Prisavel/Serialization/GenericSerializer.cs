@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace Prisavel.Serialization
@@ -9,6 +11,9 @@ namespace Prisavel.Serialization
     /// </summary>
     public static class GenericSerializer
     {
+        // a serializer with extra types is generated anew each time it is made: each one is made once
+        private static readonly Dictionary<string, XmlSerializer> _serializers = new Dictionary<string, XmlSerializer>();
+
         /// <summary>
         /// Reads an object of type <typeparamref name="T"/> from its XML.
         /// </summary>
@@ -29,7 +34,13 @@ namespace Prisavel.Serialization
         /// <returns>The object.</returns>
         public static T Deserialize<T>(string xml, Type[] extraTypes)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer serializer;
+            string key = string.Join("|", new[] { typeof(T) }.Concat(extraTypes).Select(t => t.AssemblyQualifiedName));
+            lock (_serializers)
+            {
+                if (!_serializers.TryGetValue(key, out serializer))
+                    _serializers[key] = serializer = new XmlSerializer(typeof(T), extraTypes);
+            }
             using (StringReader reader = new StringReader(xml))
             {
                 return (T)serializer.Deserialize(reader);

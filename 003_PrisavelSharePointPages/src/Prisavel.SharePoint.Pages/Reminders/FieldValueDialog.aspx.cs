@@ -26,6 +26,7 @@ namespace Prisavel.SharePoint.Pages
         private ClientScriptManager _csm = null;
         private Type _type = null;
         private SPList _list = null;
+        private SPWeb _web = null;
         private SPField _spField = null;
 
         private Prisavel.SharePoint.WebControls.SPFieldRenderer _control = null;
@@ -143,6 +144,14 @@ namespace Prisavel.SharePoint.Pages
 
         }
 
+        // closes the web that GetList opened for the list
+        protected override void OnUnload(EventArgs e)
+        {
+            if (_web != null)
+                _web.Dispose();
+            base.OnUnload(e);
+        }
+
         private void ProcessQueryString()
         {
             string list = string.Empty;
@@ -167,11 +176,8 @@ namespace Prisavel.SharePoint.Pages
             string webUrl = GetWebUrl(listUrl);
             string listName = GetListName(listUrl);
 
-            using (SPWeb web = site.OpenWeb(webUrl))
-            {
-                return web.Lists[listName];
-
-            }
+            _web = site.OpenWeb(webUrl);
+            return _web.Lists[listName];
         }
 
         private string GetWebUrl(string listUrl)

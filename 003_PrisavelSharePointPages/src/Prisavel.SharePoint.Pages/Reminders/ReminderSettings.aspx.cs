@@ -110,14 +110,14 @@ namespace Prisavel.SharePoint.Pages
             if (string.IsNullOrEmpty(lboxReminders.SelectedValue)) return;
             id = new Guid(lboxReminders.SelectedValue);
 
-            string url = string.Format("~{0}/_layouts/EditReminderSettings.aspx?List={1}&Reminder={2}", Web.ServerRelativeUrl,_spList.ID,id);
+            string url = string.Format("~{0}/_layouts/EditReminderSettings.aspx?List={1}&Reminder={2}", Web.ServerRelativeUrl.TrimEnd('/'),_spList.ID,id);
 
             Response.Redirect(url);
         }
 
         protected void ibtnAdd_Click(object sender, ImageClickEventArgs e)
         {
-            string url = string.Format("~{0}/_layouts/EditReminderSettings.aspx?List={1}&Reminder={2}", Web.ServerRelativeUrl,_spList.ID,Guid.Empty);
+            string url = string.Format("~{0}/_layouts/EditReminderSettings.aspx?List={1}&Reminder={2}", Web.ServerRelativeUrl.TrimEnd('/'),_spList.ID,Guid.Empty);
 
             Response.Redirect(url);
         }

@@ -111,11 +111,9 @@ namespace Prisavel.SharePoint.Pages
          _rmdConfigs = RmdUtil.GetRmdConfigs(_spList);
          if (_rmdConfigs == null)
             _rmdConfigs = new List<RmdConfiguration>();
-         using (SPWeb web = _spList.ParentWeb)
-         {
-            _serverUrl = web.ServerRelativeUrl.Replace("/", "\\u002f");
-            _listUrl = web.ServerRelativeUrl.TrimEnd(new char[] { '/', '\\' }) + "/" + _spList.Title;
-         }
+         SPWeb web = _spList.ParentWeb;
+         _serverUrl = web.ServerRelativeUrl.Replace("/", "\\u002f");
+         _listUrl = web.ServerRelativeUrl.TrimEnd(new char[] { '/', '\\' }) + "/" + _spList.Title;
          _baseType = _spList.BaseType;
          _templateType = _spList.BaseTemplate;
          _strDefaultViewUrl = _spList.DefaultViewUrl;
@@ -147,8 +145,8 @@ namespace Prisavel.SharePoint.Pages
             LoadViews();
             LoadSettings();
          }
-         btnBuildQuery.OnClientClick = string.Format("ReminderSettings_LaunchQueryBuilder('{0}', '{1}', '{2}');", tboxQuery.ClientID, _listUrl, _serverUrl);
-         btnBuildView.OnClientClick = string.Format("ReminderSettings_LaunchViewBuilder('{0}', '{1}', '{2}');", tboxViewFields.ClientID, _listUrl, _serverUrl);
+         btnBuildQuery.OnClientClick = string.Format("ReminderSettings_LaunchQueryBuilder('{0}', '{1}', '{2}');", tboxQuery.ClientID, HttpUtility.JavaScriptStringEncode(_listUrl), _serverUrl);
+         btnBuildView.OnClientClick = string.Format("ReminderSettings_LaunchViewBuilder('{0}', '{1}', '{2}');", tboxViewFields.ClientID, HttpUtility.JavaScriptStringEncode(_listUrl), _serverUrl);
          PageTarget = _spList;
          onetidListEditTitleLink.NavigateUrl = SPHttpUtility.UrlPathEncode(_strDefaultViewUrl, true);
          onetidListEditTitleLink.Text = SPHttpUtility.HtmlEncode(_spList.Title);

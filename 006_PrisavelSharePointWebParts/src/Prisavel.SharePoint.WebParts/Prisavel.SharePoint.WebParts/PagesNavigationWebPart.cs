@@ -139,7 +139,7 @@ namespace Prisavel.SharePoint.WebParts
             }
 
             writer.WriteLine("<td width=\"99%\" class=\"lnwp_td_Title\">");
-            AppendCenteredText(writer, Title);
+            AppendCenteredText(writer, HttpUtility.HtmlEncode(Title));
             writer.WriteLine("</td>");
             writer.WriteLine("<td>");
             writer.WriteLine(string.Format("<div class=\"lnwp_RightImage\" style=\"background-image:url('{0}')\" />", libNavRightUrl));

@@ -188,12 +188,12 @@ namespace Prisavel.SharePoint.WebParts
                         }
                     }
                 }
-                base.Render(writer);
             }
             catch (Exception ex)
             {
                 writer.Write(ex.Message);
             }
+            base.Render(writer);
         }
 
         private bool SetUserLocation()

@@ -89,11 +89,8 @@ namespace Prisavel.SharePoint
 
         public static void GetFullListUrls(SPList list, out string defaultViewUrl, out string imageUrl, out string url, out string editFormUrl, out string siteUrl)
         {
-            using (SPWeb web = list.ParentWeb)
-            using (SPSite site = web.Site)
-            {
-                GetFullListUrls(site, web, list, out defaultViewUrl, out imageUrl, out url, out editFormUrl, out siteUrl);
-            }
+            SPWeb web = list.ParentWeb;
+            GetFullListUrls(web.Site, web, list, out defaultViewUrl, out imageUrl, out url, out editFormUrl, out siteUrl);
         }
 
         public static void GetFullListUrls(SPSite site, SPWeb web, SPList list, out string defaultViewUrl, out string imageUrl, out string url, out string editFormUrl, out string siteUrl)

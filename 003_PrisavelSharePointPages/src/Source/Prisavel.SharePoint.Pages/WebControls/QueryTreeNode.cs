@@ -257,10 +257,9 @@ namespace Prisavel.SharePoint.Pages.WebControls
         }
         SPList GetList()
         {
-            using (SPWeb web = SPContext.Current.Site.OpenWeb(this._webId))
-            {
-                return web.Lists[this._listId];
-            }
+            // a node has no end of its own at which to close the web: it stays open with the list
+            SPWeb web = SPContext.Current.Site.OpenWeb(this._webId);
+            return web.Lists[this._listId];
         }
 
         string GetDisplayComparerAsHtml()

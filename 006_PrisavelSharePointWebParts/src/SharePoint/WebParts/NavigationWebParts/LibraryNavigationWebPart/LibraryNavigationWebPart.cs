@@ -133,9 +133,9 @@ namespace Prisavel.SharePoint.WebParts
                                                LibNav_Mid,
                                                MenuDivId,
                                                MenuId,
-                                               mainLink.Title,
+                                               HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(mainLink.Title)),
                                                mainLink.Url));
-                AppendCenteredText(writer, "&nbsp;" + mainLink.Title + "&nbsp;");
+                AppendCenteredText(writer, "&nbsp;" + HttpUtility.HtmlEncode(mainLink.Title) + "&nbsp;");
                 writer.WriteLine("</td>");
                 writer.WriteLine("<td>");
                 AppendCenteredText(writer, "<span class=\"lnwp_Spacer\">|</span>");
@@ -156,7 +156,7 @@ namespace Prisavel.SharePoint.WebParts
                         astrings.AppendLine(string.Format("<td nowrap=\"nowrap\" style=\"padding-left:4px;text-align:left;vertical-align:middle;height:20px;cursor:pointer;\" onclick=\"LPNW_NavigateTo('{0}');\">",
                                                           subLink.Url));
                         astrings.AppendLine(string.Format("<a href=\"{0}\">", subLink.Url));
-                        astrings.AppendLine(subLink.Title);
+                        astrings.AppendLine(HttpUtility.HtmlEncode(subLink.Title));
                         astrings.AppendLine("</a>");
                         astrings.AppendLine("</td>");
                         astrings.AppendLine("</tr>");
@@ -176,7 +176,7 @@ namespace Prisavel.SharePoint.WebParts
             }
 
             writer.WriteLine("<td width=\"99%\" class=\"lnwp_td_Title\">");
-            AppendCenteredText(writer, Title);
+            AppendCenteredText(writer, HttpUtility.HtmlEncode(Title));
             writer.WriteLine("</td>");
 
             writer.WriteLine("<td>");
