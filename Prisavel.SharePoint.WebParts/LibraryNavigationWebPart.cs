@@ -104,7 +104,7 @@ namespace Prisavel.SharePoint.WebParts
 
             ClientScriptManager clientScriptManager = Page.ClientScript;
             Type type = this.GetType();
-            var astrings = new StringBuilder();
+            var menus = new StringBuilder();
 
             string LibNav_Left = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Left.jpg"));
             string LibNav_Mid = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Mid.jpg"));
@@ -141,38 +141,38 @@ namespace Prisavel.SharePoint.WebParts
                 AppendCenteredText(writer, "<span class=\"lnwp_Spacer\">|</span>");
                 writer.WriteLine("</td>");
 
-                astrings.AppendLine(string.Format("<div style=\"position:absolute;z-index:2;width:200px;display:none\" id=\"{0}\">", MenuDivId));
-                astrings.AppendLine(string.Format("<table id=\"{0}\" class=\"lnwp_MenuTable\" onmouseout=\"LPNW_MenuStartTimeout(10);\" onmouseover=\"LPNW_MenuResetTimeout();\" cellpadding=\"0\" cellspacing=\"0\">", MenuId));
+                menus.AppendLine(string.Format("<div style=\"position:absolute;z-index:2;width:200px;display:none\" id=\"{0}\">", MenuDivId));
+                menus.AppendLine(string.Format("<table id=\"{0}\" class=\"lnwp_MenuTable\" onmouseout=\"LPNW_MenuStartTimeout(10);\" onmouseover=\"LPNW_MenuResetTimeout();\" cellpadding=\"0\" cellspacing=\"0\">", MenuId));
 
                 if (string.IsNullOrEmpty(mainLink.ErrorMessage))
                 {
                  
                     foreach (var subLink in mainLink.SubLinks)
                     {
-                        astrings.AppendLine(string.Format("<tr style=\"background-image:url('{0}')\" onmouseover=\"LPNW_SwapImage(this, '{1}');LPNW_MenuOverMenuItem('{2}');\" onmouseout=\"LPNW_SwapImage(this,'{0}');\" >",
+                        menus.AppendLine(string.Format("<tr style=\"background-image:url('{0}')\" onmouseover=\"LPNW_SwapImage(this, '{1}');LPNW_MenuOverMenuItem('{2}');\" onmouseout=\"LPNW_SwapImage(this,'{0}');\" >",
                                                           LibNav_SubItem_Mid,
                                                           LibNav_SubItem_Over,
                                                           MenuId));
-                        astrings.AppendLine(string.Format("<td nowrap=\"nowrap\" style=\"padding-left:4px;text-align:left;vertical-align:middle;height:20px;cursor:pointer;\" onclick=\"LPNW_NavigateTo('{0}');\">",
+                        menus.AppendLine(string.Format("<td nowrap=\"nowrap\" style=\"padding-left:4px;text-align:left;vertical-align:middle;height:20px;cursor:pointer;\" onclick=\"LPNW_NavigateTo('{0}');\">",
                                                           subLink.Url));
-                        astrings.AppendLine(string.Format("<a href=\"{0}\">", subLink.Url));
-                        astrings.AppendLine(HttpUtility.HtmlEncode(subLink.Title));
-                        astrings.AppendLine("</a>");
-                        astrings.AppendLine("</td>");
-                        astrings.AppendLine("</tr>");
+                        menus.AppendLine(string.Format("<a href=\"{0}\">", subLink.Url));
+                        menus.AppendLine(HttpUtility.HtmlEncode(subLink.Title));
+                        menus.AppendLine("</a>");
+                        menus.AppendLine("</td>");
+                        menus.AppendLine("</tr>");
                     }
                 }
                 else
                 {
-                    astrings.AppendLine(string.Format("<tr style=\"background-color:white\" >"));
-                    astrings.AppendLine(string.Format("<td style=\"color:red;padding-left:4px;text-align:left;vertical-align:top;\">"));
-                    astrings.AppendLine(HttpUtility.HtmlEncode(mainLink.ErrorMessage).Replace("\n", "<br/>"));
-                    astrings.AppendLine("</td>");
-                    astrings.AppendLine("</tr>");
+                    menus.AppendLine(string.Format("<tr style=\"background-color:white\" >"));
+                    menus.AppendLine(string.Format("<td style=\"color:red;padding-left:4px;text-align:left;vertical-align:top;\">"));
+                    menus.AppendLine(HttpUtility.HtmlEncode(mainLink.ErrorMessage).Replace("\n", "<br/>"));
+                    menus.AppendLine("</td>");
+                    menus.AppendLine("</tr>");
                 }
 
-                astrings.AppendLine("</table>");
-                astrings.AppendLine("</div>");
+                menus.AppendLine("</table>");
+                menus.AppendLine("</div>");
             }
 
             writer.WriteLine("<td width=\"99%\" class=\"lnwp_td_Title\">");
@@ -184,7 +184,7 @@ namespace Prisavel.SharePoint.WebParts
             writer.WriteLine("</td>");
             writer.WriteLine("</tr>");
             writer.WriteLine("</table>");
-            writer.Write(astrings.ToString());
+            writer.Write(menus.ToString());
             writer.WriteLine("</div>");
             base.Render(writer);
         }
@@ -227,18 +227,18 @@ namespace Prisavel.SharePoint.WebParts
                 if (targetList == null)
                     throw new Exception(string.Format("List {0} could not be found.", link.ListUrl));
 
-                string webUrl;
+                string defaultViewUrl;
                 string targetListUrl;
-                string targetDocLibUrl;
-                string targetDispUrl;
-                string targetEditUrl;
+                string imageUrl;
+                string editFormUrl;
+                string siteUrl;
 
                 PrisavelUtility.GetFullListUrls(site, targetWeb,
                                                 targetList,
-                                                out webUrl, out targetDocLibUrl,
+                                                out defaultViewUrl, out imageUrl,
                                                 out targetListUrl,
-                                                out targetDispUrl,
-                                                out targetEditUrl);
+                                                out editFormUrl,
+                                                out siteUrl);
 
                 if (string.IsNullOrEmpty(link.DisplayField))
                     link.DisplayField = "Title";

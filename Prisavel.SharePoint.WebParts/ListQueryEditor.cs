@@ -61,8 +61,8 @@ namespace Prisavel.SharePoint.WebParts
         {
             base.CreateChildControls();
 
-            Literal lit = new Literal();
-            lit.Text = @"
+            Literal categoryStart = new Literal();
+            categoryStart.Text = @"
 <br />
 <div>
 <table cellspacing=""0"" cellpadding=""0"" border=""0"" style=""width:0px; width:100%;border-collapse:collapse;"">
@@ -89,11 +89,11 @@ namespace Prisavel.SharePoint.WebParts
 <div id=""{0}_MVQueryCategory"">
     <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">";
 
-            Literal lit2 = new Literal();
-            lit2.Text = @"
+            Literal categoryEnd = new Literal();
+            categoryEnd.Text = @"
     </table>
 </div>";
-            this.Controls.Add(lit);
+            this.Controls.Add(categoryStart);
 
             string listPickerID = this.ClientID + "_tboxList";
             string viewFieldID = this.ClientID + "_tboxViewFields";
@@ -116,7 +116,7 @@ namespace Prisavel.SharePoint.WebParts
             AppendEditControl("Page Size", "The amount of items that should be displayed per page.",
                 _tboxPageSize, this.Controls, null, null, _rvPageSize);
 
-            this.Controls.Add(lit2);
+            this.Controls.Add(categoryEnd);
         }
 
         #endregion
@@ -163,17 +163,17 @@ namespace Prisavel.SharePoint.WebParts
         private void AppendEditControl(string displayName, string description, WebControl control,
             ControlCollection controlCollection, string editText, string editJS, System.Web.UI.Control validationControl)
         {
-            Literal lit1 = new Literal();
-            Literal lit2 = new Literal();
+            Literal rowStart = new Literal();
+            Literal rowEnd = new Literal();
 
-            controlCollection.Add(lit1);
+            controlCollection.Add(rowStart);
             controlCollection.Add(control);
             if (validationControl != null)
                 controlCollection.Add(validationControl);
-            controlCollection.Add(lit2);
+            controlCollection.Add(rowEnd);
 
 
-            lit1.Text = string.Format(@"
+            rowStart.Text = string.Format(@"
 		<tr>
 			<td>
 			    <div class=""UserSectionHead"">
@@ -187,7 +187,7 @@ namespace Prisavel.SharePoint.WebParts
 			                    <tr style=""text-align:left"">
 			                        <td>", control.ClientID, displayName, description);
 
-            lit2.Text = @"
+            rowEnd.Text = @"
                                     </td>
 			                    </tr>
 			                    <tr style=""text-align:right;{0}"">
@@ -216,7 +216,7 @@ namespace Prisavel.SharePoint.WebParts
                 tdStyle = "display:none";
             }
 
-            lit2.Text = string.Format(lit2.Text, tdStyle, editText, editJS);
+            rowEnd.Text = string.Format(rowEnd.Text, tdStyle, editText, editJS);
 
             control.CssClass = "UserInput";
             control.Style[HtmlTextWriterStyle.Width] = "176px";

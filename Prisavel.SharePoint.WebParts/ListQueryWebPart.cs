@@ -129,9 +129,9 @@ namespace Prisavel.SharePoint.WebParts
                 _xDocQuery.LoadXml("<Query>" + Query + "</Query>");
                 _inputFields = GetInputFields(_xDocQuery);
 
-                Literal lit = new Literal();
-                lit.Text = "<table cellpadding=\"1\" cellspacing=\"0\">";
-                Controls.Add(lit);
+                Literal tableStart = new Literal();
+                tableStart.Text = "<table cellpadding=\"1\" cellspacing=\"0\">";
+                Controls.Add(tableStart);
 
                 int i = 0;
                 foreach (InputField field in _inputFields)
@@ -140,16 +140,16 @@ namespace Prisavel.SharePoint.WebParts
                     i++;
                 }
 
-                Literal lit2 = new Literal();
-                lit2.Text = @"
+                Literal buttonRowStart = new Literal();
+                buttonRowStart.Text = @"
 <tr>
     <td colspan=""3"" style=""padding-top:5px;padding-bottom:5px;text-align:right;"" />";
-                Controls.Add(lit2);
+                Controls.Add(buttonRowStart);
                 Controls.Add(_btnSearch);
 
-                Literal lit3 = new Literal();
-                lit3.Text = "</td></tr></table>";
-                Controls.Add(lit3);
+                Literal tableEnd = new Literal();
+                tableEnd.Text = "</td></tr></table>";
+                Controls.Add(tableEnd);
             }
             catch (Exception ex)
             {
@@ -281,8 +281,8 @@ namespace Prisavel.SharePoint.WebParts
             renderer.List = _list;            
             renderer.Value = field.SPField.DefaultValue;
 
-            Literal lit1 = new Literal();
-            lit1.Text = string.Format(@"
+            Literal rowStart = new Literal();
+            rowStart.Text = string.Format(@"
     <TR>
 		<TD nowrap=""true"" valign=""top"" width=""190px"" class=""ms-formlabel""><H3 class=""ms-standardheader"">
 		<nobr>{0}</nobr>
@@ -294,14 +294,14 @@ namespace Prisavel.SharePoint.WebParts
 		<TD valign=""top"" class=""ms-formbody"" width=""400px"">
 ", renderer.Field.Title, "&nbsp;");
 
-            Literal lit2 = new Literal();
-            lit2.Text = @"
+            Literal rowEnd = new Literal();
+            rowEnd.Text = @"
 		</TD>
 	</TR>";
 
-            Controls.Add(lit1);
+            Controls.Add(rowStart);
             Controls.Add(renderer);
-            Controls.Add(lit2);
+            Controls.Add(rowEnd);
         }
 
         private SPList GetList()

@@ -22,7 +22,7 @@ namespace Prisavel.SharePoint.WebParts
 
         public MostViewedEditor(string webPartId)
         {
-            this.ID = webPartId + "_LibNavLinksEditor";
+            this.ID = webPartId + "_MostViewedEditor";
         }
 
         protected override void OnInit(EventArgs e)
@@ -65,8 +65,8 @@ namespace Prisavel.SharePoint.WebParts
 
         protected override void CreateChildControls()
         {
-            var literal = new Literal();
-            literal.Text = @"
+            var categoryStart = new Literal();
+            categoryStart.Text = @"
 <br />
 <div>
 <table cellspacing=""0"" cellpadding=""0"" border=""0"" style=""width:0px; width:100%;border-collapse:collapse;"">
@@ -93,33 +93,33 @@ namespace Prisavel.SharePoint.WebParts
 <div id=""{0}_MVQueryCategory"">
     <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">";
 
-            var literal2 = new Literal();
-            literal2.Text = @"
+            var categoryEnd = new Literal();
+            categoryEnd.Text = @"
     </table>
 </div>";
 
-            this.Controls.Add(literal);
+            this.Controls.Add(categoryStart);
             AppendEditControl("User Only", "If set to true, the query will only display the most viewed items by the current user.",_cboxIsUserQuery, this.Controls);
             AppendEditControl("Scope", "", _ddlScope, this.Controls);
             AppendEditControl("Return Count", "The amount of items returned.",_ddlReturnCount, this.Controls);
             AppendEditControl("Span (Days)", "The amount of days back the query should go to determine the hit count for each item.",_ddlSpan, this.Controls);
             AppendEditControl("Extensions", "A collection of document extensions that determine what types of content should be returned. (Seperate with a comma for multiples).",_tboxExtensions, this.Controls);
 
-            this.Controls.Add(literal2);
+            this.Controls.Add(categoryEnd);
 
             base.CreateChildControls();
         }
 
         private void AppendEditControl(string displayName, string description, WebControl control, ControlCollection controlCollection)
         {
-            var lit1 = new Literal();
-            var lit3 = new Literal();
+            var rowStart = new Literal();
+            var rowEnd = new Literal();
             
-            controlCollection.Add(lit1);
+            controlCollection.Add(rowStart);
             controlCollection.Add(control);
-            controlCollection.Add(lit3);
+            controlCollection.Add(rowEnd);
             
-            lit1.Text = string.Format(@"
+            rowStart.Text = string.Format(@"
 		<tr>
 			<td>
 			    <div class=""UserSectionHead"">
@@ -132,7 +132,7 @@ namespace Prisavel.SharePoint.WebParts
 			            <nobr>", control.ClientID, displayName, description);
 
 
-            lit3.Text = @"
+            rowEnd.Text = @"
                         </nobr>
 			        </div>
 			    </div>

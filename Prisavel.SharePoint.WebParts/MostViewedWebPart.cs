@@ -254,12 +254,12 @@ namespace Prisavel.SharePoint.WebParts
         private SqlDataReader GetSqlReader(SqlCommand cmd)
         {
             PortalContext ctx = PortalApplication.GetContext();
-            Type t1 = ctx.GetType();
-            PropertyInfo p1 = t1.GetProperty("AnalyticsSqlSession", BindingFlags.NonPublic | BindingFlags.Instance);
-            Object v1 = p1.GetValue(ctx, null);
-            Type t2 = v1.GetType();
-            MethodInfo m1 = t2.GetMethod("ExecuteReader", new Type[] { typeof(SqlCommand) });
-            return m1.Invoke(v1, new object[] { cmd }) as SqlDataReader;
+            Type contextType = ctx.GetType();
+            PropertyInfo sessionProperty = contextType.GetProperty("AnalyticsSqlSession", BindingFlags.NonPublic | BindingFlags.Instance);
+            Object session = sessionProperty.GetValue(ctx, null);
+            Type sessionType = session.GetType();
+            MethodInfo executeReader = sessionType.GetMethod("ExecuteReader", new Type[] { typeof(SqlCommand) });
+            return executeReader.Invoke(session, new object[] { cmd }) as SqlDataReader;
         }
 
         private DataTable _data = null;

@@ -236,8 +236,7 @@ namespace Prisavel.SharePoint.WebParts
         {
             try
             {
-                string zip = Zip;
-                return GetLocale(zip);
+                return GetLocale(Zip);
 
             }
             catch { return Locale; }
