@@ -61,9 +61,9 @@ namespace Prisavel.Extensibility
             ExtractAddition(3, parsedDetails);
         }
 
-        private void ExtractAddition(int stongKeyPosition, string[] parsedDetails)
+        private void ExtractAddition(int strongKeyPosition, string[] parsedDetails)
         {
-            _pkey = parsedDetails[stongKeyPosition];
+            _pkey = parsedDetails[strongKeyPosition];
             _rawname = parsedDetails[0].Trim();
             _nameSplit = _rawname.Split('.');
             _majorName = _nameSplit[0].Trim();
@@ -79,10 +79,10 @@ namespace Prisavel.Extensibility
 
             if (bufsize != 0)
             {
-                byte[] buffera = new byte[(bufsize + 1) * 2];// for NUL in unicode
+                byte[] buffer = new byte[(bufsize + 1) * 2];// for NUL in unicode
                 unsafe
                 {
-                    fixed (byte* pStruct = buffera)
+                    fixed (byte* pStruct = buffer)
                     {
                         IntPtr buffPtr = new IntPtr(pStruct);
                         // get name into allocated buffer

@@ -10,15 +10,15 @@ namespace Prisavel.Extensibility
             IGacAssemblyEnumerator enumerator = null;
             List<AssemblyDescription> asmList =
                 new List<AssemblyDescription>();
-            IGacApplicationContext gACApplicationContext = null;
-            IGacAssemblyName assem = null;
+            IGacApplicationContext applicationContext = null;
+            IGacAssemblyName assemblyName = null;
             HandleCom(GacCmds.CreateAssemblyEnum(
-                out enumerator, null, null, 2, 0));
+                out enumerator, null, null, (uint)GacAssemblyCacheFlags.GAC, 0));
             while (enumerator.GetNextAssembly(
-                out gACApplicationContext, out assem, 0) == 0)
+                out applicationContext, out assemblyName, 0) == 0)
             {
                 AssemblyDescription asm = new AssemblyDescription();
-                GacAssemblyDetail detail = new GacAssemblyDetail(assem);
+                GacAssemblyDetail detail = new GacAssemblyDetail(assemblyName);
                 asm.FullName = detail.FullName;
                 asm.Version = detail.Version;
                 asm.Name = detail.Name;

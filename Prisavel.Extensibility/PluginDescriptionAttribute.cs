@@ -8,9 +8,9 @@ namespace Prisavel.Extensibility
         {
         }
 
-        public PluginDescriptionAttribute(string displayName)
+        public PluginDescriptionAttribute(string description)
         {
-            _description = displayName;
+            _description = description;
         }
 
         private string _description = "";

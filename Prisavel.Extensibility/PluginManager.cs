@@ -105,10 +105,10 @@ namespace Prisavel.Extensibility
 
             foreach (AssemblyDescription asmDesc in _asmProvider.GetAssembliesToQuery())
             {
-                using (ProxySession s1 = OpenProxySession(true))
+                using (ProxySession session = OpenProxySession(true))
                 {
-                    s1.Proxy.QueryError += new ErrorEventHandler(proxy_QueryError);
-                    List<Plugin> pluginsAsm = s1.Proxy.GetPluginsFromAssembly(asmDesc, context);
+                    session.Proxy.QueryError += new ErrorEventHandler(proxy_QueryError);
+                    List<Plugin> pluginsAsm = session.Proxy.GetPluginsFromAssembly(asmDesc, context);
                     if (pluginsAsm != null && pluginsAsm.Count > 0)
                     {
                         foreach (Plugin plugin in pluginsAsm)

@@ -16,7 +16,7 @@ namespace Prisavel.Extensibility
         private bool _pullIcons = true;
         private List<Plugin> _pluginsListened;
         private AssemblyDescription[] _assembliesToQuery;
-        private List<AssemblyDescription> m_notToQueriesAssemblies;
+        private List<AssemblyDescription> _notToQueriesAssemblies;
 
         /// <summary>Constructor</summary>
         public PluginQueryContext()
@@ -117,7 +117,7 @@ namespace Prisavel.Extensibility
             [SecurityPermission(SecurityAction.LinkDemand)]
             get
             {
-                return m_notToQueriesAssemblies;
+                return _notToQueriesAssemblies;
             }
         }
     }

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace Prisavel.Extensibility
 {
     using System;

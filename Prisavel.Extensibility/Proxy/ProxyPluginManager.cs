@@ -261,11 +261,11 @@ namespace Prisavel.Extensibility.Proxy
 
                             p.Guid = t.GUID;
                             p.IsPublic = t.IsPublic;
-                            string un;
+                            string reason;
                             p.IsVerified = PluginDependencyVerifierAttribute.
-                                IsTypeVerified(t, out un);
+                                IsTypeVerified(t, out reason);
                             if (!p.IsVerified)
-                                p.UnVerifiedReason = un;
+                                p.UnVerifiedReason = reason;
                             p.IsActivated = PluginActivationAttribute.
                                 IsTypeActivated(t);
                             p.IsConfigurable = typeof(Prisavel.Extensibility.Configuration.
@@ -299,9 +299,9 @@ namespace Prisavel.Extensibility.Proxy
                             list.Add(p);
                         }
                     }
-                    catch (Exception ete)
+                    catch (Exception typeException)
                     {
-                        OnQueryError(new QueryErrorEventArgs(ete));
+                        OnQueryError(new QueryErrorEventArgs(typeException));
                     }
                 }
             }

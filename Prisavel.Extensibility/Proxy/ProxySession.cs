@@ -1,5 +1,3 @@
-using System;
-
 namespace Prisavel.Extensibility.Proxy
 {
     using System;
