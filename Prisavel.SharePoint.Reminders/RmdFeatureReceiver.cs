@@ -4,30 +4,30 @@ using Microsoft.SharePoint.Administration;
 namespace Prisavel.SharePoint.Reminders {
 	public class RmdFeatureReceiver : SPFeatureReceiver {
 		public override void FeatureActivated(SPFeatureReceiverProperties properties) {
-			SPWebApplication w = properties.Feature.Parent as SPWebApplication;
+			SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
 
-			foreach (SPJobDefinition j in w.JobDefinitions) {
-				if (j.Name == "Scheduled Reminder Job")
-					j.Delete();
+			foreach (SPJobDefinition oldJob in webApp.JobDefinitions) {
+				if (oldJob.Name == RmdJobDefinition.JobName)
+					oldJob.Delete();
 			}
 
-			RmdJobDefinition job = new RmdJobDefinition(w);
-			SPMinuteSchedule sch = new SPMinuteSchedule();
+			RmdJobDefinition job = new RmdJobDefinition(webApp);
+			SPMinuteSchedule schedule = new SPMinuteSchedule();
 
-			sch.BeginSecond = 0;
-			sch.EndSecond = 59;
+			schedule.BeginSecond = 0;
+			schedule.EndSecond = 59;
 			
-			job.Schedule = sch;
+			job.Schedule = schedule;
 
 			job.Update();
 		}
 
 		public override void FeatureDeactivating(SPFeatureReceiverProperties properties) {
-			SPWebApplication w = properties.Feature.Parent as SPWebApplication;
+			SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
 
-			foreach (SPJobDefinition j in w.JobDefinitions) {
-				if (j.Name == "Scheduled Reminder Job")
-					j.Delete();
+			foreach (SPJobDefinition oldJob in webApp.JobDefinitions) {
+				if (oldJob.Name == RmdJobDefinition.JobName)
+					oldJob.Delete();
 			}
 		}
 

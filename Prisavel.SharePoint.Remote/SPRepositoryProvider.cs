@@ -32,15 +32,15 @@ namespace Prisavel.SharePoint.Remote
 
 			foreach (XmlNode list in listCollectionNode.ChildNodes)
 			{
-				WaitCallback wc = new WaitCallback(GetListThreaded);
-				ListRequest lr = new ListRequest();
-				lr.RepositoryRequest = request;
-				lr.ListId = list.Attributes["ID"].Value;
-				lr.Lists = lists;
-				lr.ListNode = list;
-				lr.Lock = rwl;
-				lr.ExceptionInfo = exceptionInfo;
-				ThreadPool.QueueUserWorkItem(wc, lr);
+				WaitCallback callback = new WaitCallback(GetListThreaded);
+				ListRequest listRequest = new ListRequest();
+				listRequest.RepositoryRequest = request;
+				listRequest.ListId = list.Attributes["ID"].Value;
+				listRequest.Lists = lists;
+				listRequest.ListNode = list;
+				listRequest.Lock = rwl;
+				listRequest.ExceptionInfo = exceptionInfo;
+				ThreadPool.QueueUserWorkItem(callback, listRequest);
 			}
 
 			// Loop until all lists are completed.

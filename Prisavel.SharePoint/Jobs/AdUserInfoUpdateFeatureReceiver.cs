@@ -10,13 +10,13 @@ namespace Prisavel.SharePoint.Jobs
     {
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
-            SPWebApplication s = properties.Feature.Parent as SPWebApplication;
-            foreach (SPJobDefinition job in s.JobDefinitions)
+            SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
+            foreach (SPJobDefinition job in webApp.JobDefinitions)
             {
                 if (job.Name == AdUserInfoUpdateJobDefinition._JOBNAME)
                     job.Delete();
             }
-            AdUserInfoUpdateJobDefinition myJob = new AdUserInfoUpdateJobDefinition(s);
+            AdUserInfoUpdateJobDefinition myJob = new AdUserInfoUpdateJobDefinition(webApp);
             SPDailySchedule schedule = new SPDailySchedule();
             schedule.BeginHour = 1;
             schedule.EndHour = 3;
@@ -26,8 +26,8 @@ namespace Prisavel.SharePoint.Jobs
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            SPWebApplication s = properties.Feature.Parent as SPWebApplication;
-            foreach (SPJobDefinition job in s.JobDefinitions)
+            SPWebApplication webApp = properties.Feature.Parent as SPWebApplication;
+            foreach (SPJobDefinition job in webApp.JobDefinitions)
             {
                 if (job.Name == AdUserInfoUpdateJobDefinition._JOBNAME)
                     job.Delete();

@@ -44,7 +44,7 @@ namespace Prisavel.SharePoint.Jobs
                         {
                             try
                             {
-                                double perc = (double)(i + 1) / (double)(people.Count);
+                                double perc = (double)(i + 1) / people.Count;
                                 base.UpdateProgress(Convert.ToInt32(perc * 100));
                                 SPListItem spUserItem = people[i];
 
@@ -285,8 +285,7 @@ namespace Prisavel.SharePoint.Jobs
         {
             try
             {
-                DirectoryEntry deDomain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().GetDirectoryEntry();
-                return deDomain;
+                return System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().GetDirectoryEntry();
             }
             catch (Exception ex)
             {

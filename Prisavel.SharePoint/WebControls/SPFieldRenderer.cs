@@ -84,10 +84,10 @@ namespace Prisavel.SharePoint.WebControls
             {
                 if (_bfc != null)
                 {
-                    object _value = _bfc.Value;
-                    if (_value != null)
+                    object fieldValue = _bfc.Value;
+                    if (fieldValue != null)
                     {
-                        return _spField.GetValidatedString(_value);
+                        return _spField.GetValidatedString(fieldValue);
                     }
                     else 
                         return null;
