@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Prisavel.Tests
 {
-    /// <summary>A plugin the tests' config file registers (J2).</summary>
+    /// <summary>A plugin the tests' config file registers.</summary>
     [PluginDisplayName("Registered greeter")]
     public class RegisteredGreeter : IGreetingPlugin
     {
