@@ -458,9 +458,7 @@ namespace Prisavel.SharePoint.Pages
             string content = string.Empty,
                    xml = string.Empty;
             XsltArgumentList xsltArgList = null;
-            SPListItemCollection collListItems;
-
-            collListItems = PrisavelUtility.ExecuteQuery(_spList, tboxQuery.Text, tboxViewFields.Text, Convert.ToUInt32(2000));
+            SPListItemCollection collListItems = PrisavelUtility.ExecuteQuery(_spList, tboxQuery.Text, tboxViewFields.Text, 2000);
             if (collListItems.Count > 0)
             {
                // Load the list's xsl arguments.
@@ -492,21 +490,17 @@ namespace Prisavel.SharePoint.Pages
 
       public static void ThrowIfNoListQueryString()
       {
-         HttpContext current = HttpContext.Current;
-         string[] values = current.Request.QueryString.GetValues("List");
-         if ((values == null) || (values.Length == 0))
+         string[] values = HttpContext.Current.Request.QueryString.GetValues("List");
+         if (values == null || values.Length == 0)
          {
-            string key = "InvalidQueryString";
-            object[] args = new object[] { "List" };
-            throw new SPException(SPResource.GetString(key, args));
+            throw new SPException(SPResource.GetString("InvalidQueryString", new object[] { "List" }));
          }
       }
 
       public static void ThrowIfNoReminderQueryString()
       {
-         HttpContext current = HttpContext.Current;
-         string[] values = current.Request.QueryString.GetValues("Reminder");
-         if ((values == null) || (values.Length == 0))
+         string[] values = HttpContext.Current.Request.QueryString.GetValues("Reminder");
+         if (values == null || values.Length == 0)
          {
             throw new SPException("Invalid query string. Reminder value is missing.");
          }

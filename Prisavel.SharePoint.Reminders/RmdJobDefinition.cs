@@ -64,7 +64,7 @@ namespace Prisavel.SharePoint.Reminders {
 		}
 
 		private void Send(SPWeb web, SPList list, RmdConfiguration config) {
-			SPListItemCollection items = PrisavelUtility.ExecuteQuery(list, config.Query, config.ViewFields, Convert.ToUInt32(2000));
+			SPListItemCollection items = PrisavelUtility.ExecuteQuery(list, config.Query, config.ViewFields, 2000);
 			if (items.Count == 0 && !config.SendNoResults)
 				return;
 

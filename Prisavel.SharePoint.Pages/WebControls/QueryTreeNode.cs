@@ -94,7 +94,7 @@ namespace Prisavel.SharePoint.Pages.WebControls
                 valueString);
             this.Text = text;
         }
-        #region Properites
+        #region Properties
         public QueryNodeType NodeType
         {
             set
@@ -315,18 +315,18 @@ namespace Prisavel.SharePoint.Pages.WebControls
                 XmlElement fieldRef = (XmlElement)xe.SelectSingleNode("FieldRef");
                 if (fieldRef != null)
                 {
-                    string s;
-                    if (!string.IsNullOrEmpty(s = fieldRef.GetAttribute("Name")))
-                        InternalName = s;
+                    string name;
+                    if (!string.IsNullOrEmpty(name = fieldRef.GetAttribute("Name")))
+                        InternalName = name;
                 }
                 XmlElement userInput = (XmlElement)xe.SelectSingleNode("UserInput");
                 IsUserInput = (userInput != null);
                 if (!IsUserInput)
                 {
-                    XmlElement Value = (XmlElement)xe.SelectSingleNode("Value");
-                    if (Value != null)
+                    XmlElement valueElement = (XmlElement)xe.SelectSingleNode("Value");
+                    if (valueElement != null)
                     {
-                        FieldValue = Value.InnerText;
+                        FieldValue = valueElement.InnerText;
                     }
                 }
             }
