@@ -605,7 +605,7 @@ namespace Prisavel.SharePoint.Remote
 
         private void WriteResponseIntoItem(SPItem item, XmlNode xmlNode)
         {
-            string[] items = null;
+            string[] values = null;
 
             foreach (XmlAttribute attr in xmlNode.Attributes)
             {
@@ -636,10 +636,10 @@ namespace Prisavel.SharePoint.Remote
                         break;
 
                     case "CheckedOutUserId":
-                        items = attr.Value.Split(new string[] { ";#" },
+                        values = attr.Value.Split(new string[] { ";#" },
                             StringSplitOptions.RemoveEmptyEntries);
 
-                        if (items.Length == 2)
+                        if (values.Length == 2)
                             item.CheckedOut = true;
                         break;
                  
@@ -650,17 +650,17 @@ namespace Prisavel.SharePoint.Remote
                         break;
 
                     case "FileDirRef":
-                        items = attr.Value.Split(new string[] { ";#" },
+                        values = attr.Value.Split(new string[] { ";#" },
                             StringSplitOptions.RemoveEmptyEntries);
 
-                        if (items.Length == 2)
+                        if (values.Length == 2)
                         {
-                            items[1] = items[1].Trim(new char[] { '/' });
+                            values[1] = values[1].Trim(new char[] { '/' });
 
-                            if (items[1].Length > this.RootFolder.Length)
+                            if (values[1].Length > this.RootFolder.Length)
                             {
-                                item.Folder = items[1].Substring(
-                                        this.RootFolder.Length, items[1].Length - this.RootFolder.Length
+                                item.Folder = values[1].Substring(
+                                        this.RootFolder.Length, values[1].Length - this.RootFolder.Length
                                         ).Trim(new char[] { '/' });
                             }
                         }
@@ -938,21 +938,21 @@ namespace Prisavel.SharePoint.Remote
             return xmlElementNodes;
         }
 
-        private SPColumn GetColumnByName(string key, IDictionary<string, SPColumn> iDictionary)
+        private SPColumn GetColumnByName(string key, IDictionary<string, SPColumn> columns)
         {
-            foreach (string col in iDictionary.Keys)
+            foreach (string col in columns.Keys)
             {
-                if (key.Equals(iDictionary[col].Name, StringComparison.InvariantCultureIgnoreCase))
-                    return iDictionary[col];
+                if (key.Equals(columns[col].Name, StringComparison.InvariantCultureIgnoreCase))
+                    return columns[col];
             }
 
             return null;
         }
 
-        private SharePointLists.Lists CreateListService(string BaseUri, NetworkCredential creds)
+        private SharePointLists.Lists CreateListService(string baseUri, NetworkCredential creds)
         {
             SharePointLists.Lists listservice = new SharePointLists.Lists();
-            listservice.Url = BaseUri.TrimEnd(new char[] { '/' }) + "/"
+            listservice.Url = baseUri.TrimEnd(new char[] { '/' }) + "/"
                 + "_vti_bin/lists.asmx";
             listservice.Credentials = creds;
             listservice.UseDefaultCredentials = (creds == null);
