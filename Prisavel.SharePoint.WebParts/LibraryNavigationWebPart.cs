@@ -106,33 +106,33 @@ namespace Prisavel.SharePoint.WebParts
             Type type = this.GetType();
             var menus = new StringBuilder();
 
-            string LibNav_Left = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Left.jpg"));
-            string LibNav_Mid = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Mid.jpg"));
-            string LibNav_Right = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Right.jpg"));
-            string LibNav_Over = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Over.jpg"));
-            string LibNav_SubItem_Mid = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Mid.jpg"));
-            string LibNav_SubItem_Over = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Over.jpg"));
+            string libNavLeftUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Left.jpg"));
+            string libNavMidUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Mid.jpg"));
+            string libNavRightUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Right.jpg"));
+            string libNavOverUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_Over.jpg"));
+            string libNavSubItemMidUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Mid.jpg"));
+            string libNavSubItemOverUrl = ResolveUrl(clientScriptManager.GetWebResourceUrl(type, "Prisavel.SharePoint.WebParts.Images.LibNav_SubItem_Over.jpg"));
 
-            RegisterPreloadImage("preload_libNavOver", LibNav_Over);
-            RegisterPreloadImage("preload_libNavSubItemOver", LibNav_SubItem_Over);
+            RegisterPreloadImage("preload_libNavOver", libNavOverUrl);
+            RegisterPreloadImage("preload_libNavSubItemOver", libNavSubItemOverUrl);
 
             writer.WriteLine("<div class=\"lnwp_Container\">");
             writer.WriteLine("<table border=\"0\" cellpadding=\"0\" cellspacing=\"0\">");
-            writer.WriteLine(string.Format("<tr style=\"background-image:url('{0}')\">", LibNav_Mid));
+            writer.WriteLine(string.Format("<tr style=\"background-image:url('{0}')\">", libNavMidUrl));
             writer.WriteLine("<td>");
-            writer.WriteLine(string.Format("<div class=\"lnwp_LeftImage\" style=\"background-image:url('{0}')\" />", LibNav_Left));
+            writer.WriteLine(string.Format("<div class=\"lnwp_LeftImage\" style=\"background-image:url('{0}')\" />", libNavLeftUrl));
             writer.WriteLine("</td>");
 
             foreach (var mainLink in _mainLinks)
             {
-                string MenuDivId = "LPNW_Container_" + Guid.NewGuid().ToString().Replace("-", "");
-                string MenuId = "LPNW_Menu_" + Guid.NewGuid().ToString().Replace("-", "");
+                string menuDivId = "LPNW_Container_" + Guid.NewGuid().ToString().Replace("-", "");
+                string menuId = "LPNW_Menu_" + Guid.NewGuid().ToString().Replace("-", "");
 
                 writer.WriteLine(string.Format("<td style=\"cursor:pointer\" onclick=\"LPNW_NavigateTo('{5}');\" onmouseover=\"LPNW_SwapImage(this, '{0}');LPNW_MenuShowMenu(this, '{2}', '{3}',0,-8,'{4}');\" onmouseout=\"LPNW_SwapImage(this, '{1}');LPNW_MenuStartTimeout(10);\">",
-                                               LibNav_Over,
-                                               LibNav_Mid,
-                                               MenuDivId,
-                                               MenuId,
+                                               libNavOverUrl,
+                                               libNavMidUrl,
+                                               menuDivId,
+                                               menuId,
                                                HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(mainLink.Title)),
                                                mainLink.Url));
                 AppendCenteredText(writer, "&nbsp;" + HttpUtility.HtmlEncode(mainLink.Title) + "&nbsp;");
@@ -141,8 +141,8 @@ namespace Prisavel.SharePoint.WebParts
                 AppendCenteredText(writer, "<span class=\"lnwp_Spacer\">|</span>");
                 writer.WriteLine("</td>");
 
-                menus.AppendLine(string.Format("<div style=\"position:absolute;z-index:2;width:200px;display:none\" id=\"{0}\">", MenuDivId));
-                menus.AppendLine(string.Format("<table id=\"{0}\" class=\"lnwp_MenuTable\" onmouseout=\"LPNW_MenuStartTimeout(10);\" onmouseover=\"LPNW_MenuResetTimeout();\" cellpadding=\"0\" cellspacing=\"0\">", MenuId));
+                menus.AppendLine(string.Format("<div style=\"position:absolute;z-index:2;width:200px;display:none\" id=\"{0}\">", menuDivId));
+                menus.AppendLine(string.Format("<table id=\"{0}\" class=\"lnwp_MenuTable\" onmouseout=\"LPNW_MenuStartTimeout(10);\" onmouseover=\"LPNW_MenuResetTimeout();\" cellpadding=\"0\" cellspacing=\"0\">", menuId));
 
                 if (string.IsNullOrEmpty(mainLink.ErrorMessage))
                 {
@@ -150,9 +150,9 @@ namespace Prisavel.SharePoint.WebParts
                     foreach (var subLink in mainLink.SubLinks)
                     {
                         menus.AppendLine(string.Format("<tr style=\"background-image:url('{0}')\" onmouseover=\"LPNW_SwapImage(this, '{1}');LPNW_MenuOverMenuItem('{2}');\" onmouseout=\"LPNW_SwapImage(this,'{0}');\" >",
-                                                          LibNav_SubItem_Mid,
-                                                          LibNav_SubItem_Over,
-                                                          MenuId));
+                                                          libNavSubItemMidUrl,
+                                                          libNavSubItemOverUrl,
+                                                          menuId));
                         menus.AppendLine(string.Format("<td nowrap=\"nowrap\" style=\"padding-left:4px;text-align:left;vertical-align:middle;height:20px;cursor:pointer;\" onclick=\"LPNW_NavigateTo('{0}');\">",
                                                           subLink.Url));
                         menus.AppendLine(string.Format("<a href=\"{0}\">", subLink.Url));
@@ -180,7 +180,7 @@ namespace Prisavel.SharePoint.WebParts
             writer.WriteLine("</td>");
 
             writer.WriteLine("<td>");
-            writer.WriteLine(string.Format("<div class=\"lnwp_RightImage\" style=\"background-image:url('{0}')\" />", LibNav_Right));
+            writer.WriteLine(string.Format("<div class=\"lnwp_RightImage\" style=\"background-image:url('{0}')\" />", libNavRightUrl));
             writer.WriteLine("</td>");
             writer.WriteLine("</tr>");
             writer.WriteLine("</table>");

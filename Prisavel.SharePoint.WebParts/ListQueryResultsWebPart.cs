@@ -62,8 +62,6 @@ namespace Prisavel.SharePoint.WebParts
             ListQueryData query = CurrentQuery;
             if (query != null)
             {
-                System.Web.HttpRequest Request = Page.Request;
-
                 _listView = new Microsoft.SharePoint.WebPartPages.ListViewWebPart();
                 _listView.ID = "listView";
                 _listView.ChromeType = PartChromeType.Default;
@@ -82,7 +80,7 @@ namespace Prisavel.SharePoint.WebParts
             }
         }
 
-        private string GetListViewXml(ListQueryData data, string Query, string View)
+        private string GetListViewXml(ListQueryData data, string query, string viewFields)
         {
             SPSite site = Microsoft.SharePoint.WebControls.SPControl.GetContextSite(Context);
 
@@ -90,10 +88,10 @@ namespace Prisavel.SharePoint.WebParts
             {
                 SPList list = web.Lists[data.ListId];
 
-                string vs = Resources.ListView;
+                string viewXml = Resources.ListView;
 
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.LoadXml(vs);
+                xDoc.LoadXml(viewXml);
 
                 xDoc.DocumentElement.SetAttribute("Name", list.DefaultView.ID.ToString() );
                 xDoc.DocumentElement.SetAttribute("DisplayName", "Search View");
@@ -101,14 +99,14 @@ namespace Prisavel.SharePoint.WebParts
                 xDoc.DocumentElement.SetAttribute("ImageUrl", list.ImageUrl);
 
 
-                XmlElement View_xeViewFields = (XmlElement)xDoc.DocumentElement.SelectSingleNode("ViewFields");
-                View_xeViewFields.InnerXml = View;
+                XmlElement viewFieldsElement = (XmlElement)xDoc.DocumentElement.SelectSingleNode("ViewFields");
+                viewFieldsElement.InnerXml = viewFields;
 
-                XmlElement View_xeQuery = (XmlElement)xDoc.DocumentElement.SelectSingleNode("Query");
-                View_xeQuery.InnerXml = Query;
+                XmlElement queryElement = (XmlElement)xDoc.DocumentElement.SelectSingleNode("Query");
+                queryElement.InnerXml = query;
 
-                XmlElement View_xeRowLimit = (XmlElement)xDoc.DocumentElement.SelectSingleNode("RowLimit");
-                View_xeRowLimit.InnerText = data.PageSize.ToString();
+                XmlElement rowLimitElement = (XmlElement)xDoc.DocumentElement.SelectSingleNode("RowLimit");
+                rowLimitElement.InnerText = data.PageSize.ToString();
 
                 return xDoc.InnerXml;
             }

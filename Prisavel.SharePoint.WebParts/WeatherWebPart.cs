@@ -220,11 +220,11 @@ namespace Prisavel.SharePoint.WebParts
             return false;
         }
 
-        private string GetProperty(SearchResult searchResult, string PropertyName)
+        private string GetProperty(SearchResult searchResult, string propertyName)
         {
-            if (searchResult.Properties.Contains(PropertyName))
+            if (searchResult.Properties.Contains(propertyName))
             {
-                return searchResult.Properties[PropertyName][0].ToString();
+                return searchResult.Properties[propertyName][0].ToString();
             }
             else
             {

@@ -17,12 +17,12 @@ namespace Prisavel.Extensibility.Proxy
 
         internal ProxySession(bool useNewAppDomain, PluginManager pluginManager)
         {
-            Type PluginManagerType = typeof(ProxyPluginManager);
+            Type proxyType = typeof(ProxyPluginManager);
             _pluginManager = pluginManager;
             if (useNewAppDomain)
             {
                 _appDomain = _pluginManager.CreateNewAppDomain("temp_" + Guid.NewGuid().ToString());
-                _proxy = (ProxyPluginManager)_appDomain.CreateInstanceAndUnwrap(PluginManagerType.Assembly.FullName, PluginManagerType.FullName);
+                _proxy = (ProxyPluginManager)_appDomain.CreateInstanceAndUnwrap(proxyType.Assembly.FullName, proxyType.FullName);
             }
             else
                 _proxy = new ProxyPluginManager();
