@@ -12,7 +12,7 @@ namespace Prisavel.SharePoint.WebParts
     {
         private Guid _webID;
         private Guid _listID;
-        private string _fieldIDs;
+        private string _viewFields;
         private string _query;
         private bool _isNew;
         private uint _pageSize;
@@ -31,8 +31,8 @@ namespace Prisavel.SharePoint.WebParts
         
         public string ViewFields
         {
-            get { return _fieldIDs; }
-            set { _fieldIDs = value; }
+            get { return _viewFields; }
+            set { _viewFields = value; }
         }
         
         public string Query

@@ -26,7 +26,7 @@ namespace Prisavel.SharePoint.WebParts
         private const uint DEFAULT_PAGESIZE = 20;
 
         private string _query;
-        private string _fieldIDs;
+        private string _viewFields;
         private string _listUrl;
         private uint _pageSize;
 
@@ -71,8 +71,8 @@ namespace Prisavel.SharePoint.WebParts
         [Personalizable(PersonalizationScope.Shared)]
         public string ViewFields
         {
-            get { return _fieldIDs; }
-            set { _fieldIDs = value; }
+            get { return _viewFields; }
+            set { _viewFields = value; }
         }
         
         [Browsable(false)]
