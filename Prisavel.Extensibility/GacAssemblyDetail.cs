@@ -37,7 +37,7 @@ namespace Prisavel.Extensibility
 
         public string MajorName { get { return _majorName; } }
 
-        public string Name { get { return _fullName; } }
+        public string Name { get { return _rawname; } }
 
         private int VersionComponent(int position)
         {

@@ -240,7 +240,7 @@ namespace Prisavel.SharePoint.Remote
 
             SPUpdateItemResponse response = new SPUpdateItemResponse();
 
-            if (!this.Equals(this))
+            if (!request.Item.ContentType.List.Equals(this))
                 throw new Exception("The Item doesn't belong to this List.");
 
             // Create folder if need be

@@ -96,6 +96,7 @@ namespace Prisavel.SharePoint.Remote
 				{
 					request.Lock.AcquireWriterLock(-1);
 					request.ExceptionInfo.Exception = ex;
+					request.ExceptionInfo.ListName = request.ListNode.Attributes["Title"].Value;
 				}
 				finally
 				{
@@ -151,8 +152,8 @@ namespace Prisavel.SharePoint.Remote
 				list.RequireCheckout = bool.Parse(listNode.Attributes["RequireCheckout"].Value);
 				list.ItemCount = int.Parse(listNode.Attributes["ItemCount"].Value);
 				list.ServerTemplate = (SPListServerTemplate)int.Parse(listNode.Attributes["ServerTemplate"].Value);
-				list.Modified = DateTime.ParseExact(listNode.Attributes["Modified"].Value, "yyyyMMdd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
-				list.Created = DateTime.ParseExact(listNode.Attributes["Created"].Value, "yyyyMMdd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat);
+				list.Modified = DateTime.ParseExact(listNode.Attributes["Modified"].Value, "yyyyMMdd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+				list.Created = DateTime.ParseExact(listNode.Attributes["Created"].Value, "yyyyMMdd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
 				contentTypeCollectionNode = data.GetListContentTypes(list.Id, "");
 

@@ -223,7 +223,7 @@ namespace Prisavel.SharePoint.WebParts
             {
                 string listName = GetListName(link.ListUrl);
 
-                SPList targetList = targetWeb.Lists[listName];
+                SPList targetList = targetWeb.Lists.TryGetList(listName);
                 if (targetList == null)
                     throw new Exception(string.Format("List {0} could not be found.", link.ListUrl));
 

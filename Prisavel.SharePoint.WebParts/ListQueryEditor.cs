@@ -62,7 +62,7 @@ namespace Prisavel.SharePoint.WebParts
             base.CreateChildControls();
 
             Literal categoryStart = new Literal();
-            categoryStart.Text = @"
+            categoryStart.Text = string.Format(@"
 <br />
 <div>
 <table cellspacing=""0"" cellpadding=""0"" border=""0"" style=""width:0px; width:100%;border-collapse:collapse;"">
@@ -87,7 +87,7 @@ namespace Prisavel.SharePoint.WebParts
     </tr>
 </table>
 <div id=""{0}_MVQueryCategory"">
-    <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">";
+    <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">", this.ClientID);
 
             Literal categoryEnd = new Literal();
             categoryEnd.Text = @"
@@ -237,7 +237,9 @@ namespace Prisavel.SharePoint.WebParts
             wp.Query = _tboxQuery.Text;
             wp.ListUrl = _tboxList.Text;
             wp.ViewFields = _tboxViewFields.Text;
-            wp.PageSize = uint.Parse(_tboxPageSize.Text);
+            uint pageSize;
+            if (uint.TryParse(_tboxPageSize.Text, out pageSize))
+                wp.PageSize = pageSize;
 
             return true;
         }

@@ -66,7 +66,7 @@ namespace Prisavel.SharePoint.WebParts
         protected override void CreateChildControls()
         {
             var categoryStart = new Literal();
-            categoryStart.Text = @"
+            categoryStart.Text = string.Format(@"
 <br />
 <div>
 <table cellspacing=""0"" cellpadding=""0"" border=""0"" style=""width:0px; width:100%;border-collapse:collapse;"">
@@ -91,7 +91,7 @@ namespace Prisavel.SharePoint.WebParts
     </tr>
 </table>
 <div id=""{0}_MVQueryCategory"">
-    <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">";
+    <table cellspacing=""0"" border=""0"" style=""border-width:0px;width:100%;border-collapse:collapse;"">", this.ClientID);
 
             var categoryEnd = new Literal();
             categoryEnd.Text = @"

@@ -200,7 +200,7 @@ namespace Prisavel.SharePoint.WebParts
 
             
             string listName = "Pages";
-            SPList pageList = web.Lists[listName];
+            SPList pageList = web.Lists.TryGetList(listName);
             if (pageList == null)
                 throw new Exception(string.Format("List {0} could not be found.", listName));
 

@@ -86,7 +86,7 @@ namespace Prisavel.SharePoint.WebParts
         {
             _tbl = new Table();
             _tbl.Style[HtmlTextWriterStyle.MarginTop] = "10px";
-            _tbl.Style[HtmlTextWriterStyle.Width] = @"width=100%";
+            _tbl.Style[HtmlTextWriterStyle.Width] = "100%";
 
             TableRow tr = new TableRow();
             _tbl.Rows.Add(tr);
@@ -251,14 +251,15 @@ namespace Prisavel.SharePoint.WebParts
             weatherServiceRequest.Timeout = 5000;
 
             WebResponse result = weatherServiceRequest.GetResponse();
-            Stream responseStream = result.GetResponseStream();
+            using (Stream responseStream = result.GetResponseStream())
+            {
+                XmlTextReader xmlReader = new XmlTextReader(responseStream);
+                xmlReader.XmlResolver = null;
+                XmlDocument tempDoc = new XmlDocument();
+                tempDoc.Load(xmlReader);
 
-            XmlTextReader xmlReader = new XmlTextReader(responseStream);
-            xmlReader.XmlResolver = null;
-            XmlDocument tempDoc = new XmlDocument();
-            tempDoc.Load(xmlReader);
-
-            return tempDoc.DocumentElement.ParentNode.LastChild.FirstChild.Attributes[0].Value;
+                return tempDoc.DocumentElement.ParentNode.LastChild.FirstChild.Attributes[0].Value;
+            }
         }
 
     }

@@ -5,6 +5,7 @@ namespace Prisavel.Extensibility.Proxy
     using System.Security.Policy;
     using System.Security.Permissions;
     using System.Security;
+    using System.Threading;
 
     /// <summary>
     /// Proxy session that manages proxy objects.
@@ -55,9 +56,11 @@ namespace Prisavel.Extensibility.Proxy
         /// <summary>
         /// Finalizes the <see cref="T:Prisavel.Extensibility.Proxy.ProxySession"/> class.
         /// </summary>
+        /// <remarks>An application domain cannot be unloaded on the finalizer thread: a thread of the pool unloads it.</remarks>
         ~ProxySession()
         {
-            Dispose();
+            if (_appDomain != null)
+                ThreadPool.QueueUserWorkItem(delegate(object appDomain) { AppDomain.Unload((AppDomain)appDomain); }, _appDomain);
         }
 
         #endregion

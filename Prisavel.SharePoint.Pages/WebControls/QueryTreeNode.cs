@@ -85,7 +85,7 @@ namespace Prisavel.SharePoint.Pages.WebControls
                 if (fld != null && fld.FieldValueType == typeof(string))
                     valueString = string.Format(valueString, HttpUtility.HtmlEncode(fld.GetFieldValueAsText(this.FieldValue)));
                 else
-                    valueString = HttpUtility.HtmlEncode(this.FieldValue);
+                    valueString = string.Format(valueString, HttpUtility.HtmlEncode(this.FieldValue));
             }
 
             string text = string.Format("({0} {1} {2})",

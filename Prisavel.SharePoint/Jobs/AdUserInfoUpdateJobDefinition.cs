@@ -145,6 +145,8 @@ namespace Prisavel.SharePoint.Jobs
 
                     site.Dispose();
                 }
+
+                domain.Dispose();
             }
             catch (Exception ex)
             {
@@ -219,6 +221,7 @@ namespace Prisavel.SharePoint.Jobs
                 }
 
                 string accountFlags = GetValue(accountProperty, deUser);
+                deUser.Dispose();
                 int flagNumber = 0;
                 if (int.TryParse(accountFlags, out flagNumber))
                 {
@@ -263,10 +266,12 @@ namespace Prisavel.SharePoint.Jobs
             if (!domain.Path.StartsWith("WinNT"))
             {
                 // ADDS domain (not local)
-                DirectorySearcher searcher = new DirectorySearcher(domain);
-                searcher.Filter = string.Format("(&(objectClass=person)(objectSid={0}))", id);
-                SearchResult uResult = searcher.FindOne();
-                if (uResult != null) return uResult.GetDirectoryEntry();
+                using (DirectorySearcher searcher = new DirectorySearcher(domain))
+                {
+                    searcher.Filter = string.Format("(&(objectClass=person)(objectSid={0}))", id);
+                    SearchResult uResult = searcher.FindOne();
+                    if (uResult != null) return uResult.GetDirectoryEntry();
+                }
             }
             else
             {

@@ -140,7 +140,7 @@ namespace Prisavel.SharePoint.WebControls
         /// <param name="e"></param>
         protected override void OnInit(EventArgs e)
         {
-            base.OnLoad(e);
+            base.OnInit(e);
             SPField fld = null;
 
             SPContext ctx = SPContext.GetContext(this.Context, 0, _list.ID, _list.ParentWeb);

@@ -172,7 +172,7 @@ namespace Prisavel.Tests
         public void QueryTreeReadsThePredicatesAndWritesTheCamlBack()
         {
             WebForm page = WebForm.Get("/_layouts/QueryTreeViewExample.aspx?list=Tasks");
-            Assert.Matches("Where .*Or.* And .*\\(Status != 'Completed' \\) \\(Due Date < 2026-12-31T00:00:00Z\\) \\(Title Contains INPUT \\)", page.Text);
+            Assert.Matches("Where .*Or.* And .*\\(Status != 'Completed' \\) \\(Due Date < '2026-12-31T00:00:00Z' \\) \\(Title Contains INPUT \\)", page.Text);
             string written = Regex.Replace(Regex.Match(page.Text, "Written back (.*)").Groups[1].Value, "\\s+", string.Empty);
             Assert.StartsWith("<Where><Or><And><Neq><FieldRefName='Status'/><ValueType='Choice'>Completed</Value></Neq><Lt>", written);
             Assert.Contains("<Contains><FieldRefName='Title'/><UserInput/></Contains></Or></Where>", written);

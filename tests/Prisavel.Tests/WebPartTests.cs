@@ -48,7 +48,7 @@ namespace Prisavel.Tests
             string part = page.Part("libraryNavigation");
             Assert.Contains("Holiday schedule", part);
             Assert.DoesNotContain("Handbook", part);
-            Assert.Contains("List 'Archive' does not exist", part);
+            Assert.Contains("List /Archive could not be found.", part);
             Assert.Contains("/Archive", StoredProperty("libraryNavigation", "LinksConfiguration"));
         }
 
